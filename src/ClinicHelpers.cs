@@ -87,7 +87,7 @@ public static partial class ClinicHelpers
         return yas;
     }
 
-    /// <summary>Tarih farkı (a−b) tam gün.</summary>
+    /// <summary>Tarih farkı (b−a) tam gün.</summary>
     public static int GunFarki(object a, object b) => Tr.GunFarki(Gun(a), Gun(b));
 
     /// <summary>Telefonu WhatsApp/Telegram bağlantılarına uygun uluslararası biçime çevirir (0532… → 90532…).</summary>

@@ -231,10 +231,10 @@ public sealed class DanisanDefteriSektoru : ArayuzSektoru
             : k.Metin("makbuz_durumu") == "kesilecek" ? "sari" : null);
 
         // ===== Pano =====
-        d.PanoOzel(6, DdArayuz.PanoBugun);
+        d.PanoOzel(6, app => DdArayuz.PanoBugun(app));
         // Dashboard widget positions 6 to 8 are assigned in this order.
-        d.PanoOzel(7, DdArayuz.PanoRisk);
-        d.PanoOzel(8, DdArayuz.PanoKilitsiz);
+        d.PanoOzel(7, app => DdArayuz.PanoRisk(app));
+        d.PanoOzel(8, app => DdArayuz.PanoKilitsiz(app));
 
         d.Rapor("paket-durum", DdRaporlar.Paket);
         d.Rapor("gelmeme-analizi", DdRaporlar.Gelmeme);
@@ -261,29 +261,29 @@ public sealed class DanisanDefteriSektoru : ArayuzSektoru
     {
         // This scenario opens the reminder view for tomorrow, one day after today.
         yield return new EkranSenaryosu("sayfa-takvim-masasi-hatirlatma", "s:takvim-masasi",
-            new { tarih = CY.Veri.Tr.TarihEkle(CY.Veri.Tr.Bugun(), 1, "day"), alt = "hatirlatma", durum = "hepsi" });
+            new { tarih = CY.Veri.Tr.TarihEkle(CY.Veri.Tr.Bugun(), 1, "day"), sekme = "hatirlatma", durum = "hepsi" });
         var taslak = app.Listele("diyet_plani", new Kosul { ["durum"] = "taslak", ["sablon_mu"] = 0 },
             "id DESC", 1).FirstOrDefault();
         if (taslak != null)
             yield return new EkranSenaryosu("sayfa-diyet-hazirla-plan", "s:diyet-hazirla",
-                new { plan_id = taslak.Id });
+                new { plan = taslak.Id });
         var ikiGun = app.Listele("diyet_plani", new Kosul { ["yontem"] = "haftalik_menu" }, "id DESC", 1).FirstOrDefault();
         if (ikiGun != null)
             yield return new EkranSenaryosu("sayfa-diyet-hazirla-iki-gun", "s:diyet-hazirla",
-                new { plan_id = ikiGun.Id });
+                new { plan = ikiGun.Id });
         // The client scenario reuses the client of the draft plan found above. It is skipped when
         // there is no draft.
         var danisan = taslak?.Tam("danisan_id") ?? 0;
         if (danisan != 0)
             yield return new EkranSenaryosu("sayfa-diyet-hazirla-danisan", "s:diyet-hazirla",
-                new { danisan_id = danisan });
+                new { danisan });
         // Ölçek uygulama (en çok uygulanan danışan)
         var olcekDanisan = app.Db.DegerTam("SELECT `danisan_id` FROM `olcek_uygulama` GROUP BY `danisan_id` ORDER BY COUNT(*) DESC LIMIT 1");
         // This screen is produced only when some client has a scale application; the client with
         // the most applications is used.
         if (olcekDanisan != 0)
             yield return new EkranSenaryosu("sayfa-olcek-uygula-danisan", "s:olcek-uygula",
-                new { danisan_id = olcekDanisan, olcek = "phq9" });
+                new { danisan = olcekDanisan, olcek = "phq9" });
         var esmmAralik = app.Db.Satir("SELECT MIN(`tarih`) AS bas FROM `tahsilat`");
         // MIN over an empty table yields an empty value, so the e-SMM period screen is skipped
         // until a payment exists.

@@ -97,7 +97,7 @@ namespace DanisanDefteri
             {
                 // Consents stored as an old version are named with a suffix so the user can tell a
                 // renewal from a missing consent.
-                var adlar = eksik.Select(e => ClinicHelpers.OnamTurleri[e.tur] + (e.durum == "eski" ? " (eski sürüm)" : string.Empty));
+                var adlar = eksik.Select(e => ClinicHelpers.OnamTurleri[e.Tur] + (e.Durum == "eski" ? " (eski sürüm)" : string.Empty));
                 dosya.Children.Add(Uyari("Eksik / yenilenmesi gereken onamlar: " + string.Join(", ", adlar) + ".", "uyari"));
             }
             if (ClinicHelpers.Klinik(app) && ClinicHelpers.DanisanRisk(app, id) == 1)
@@ -127,10 +127,10 @@ namespace DanisanDefteri
                 var alanlar = ClinicHelpers.Coklu(k["hizmet_alani"]);
                 if (alanlar.Contains("diyet"))
                     Dugme(Buton("Diyet hazırla", sinif: "ikincil", simge: "yemek",
-                        basinca: () => Gezgin.Sayfa("diyet-hazirla", new { id })));
+                        basinca: () => Gezgin.Sayfa("diyet-hazirla", new { danisan = id })));
                 if (alanlar.Contains("psikoloji"))
                     Dugme(Buton("Ölçek uygula", sinif: "ikincil", simge: "liste",
-                        basinca: () => Gezgin.Sayfa("olcek-uygula", new { id })));
+                        basinca: () => Gezgin.Sayfa("olcek-uygula", new { danisan = id })));
             }
             // The button row is added only when at least one permission or service area produced a
             // button, so no empty gap is left.
@@ -228,8 +228,8 @@ namespace DanisanDefteri
 
             // Only fields that decrypted to a non-empty value are listed, in the order set by the
             // type's field table. If none remain, the "content empty" text is shown instead.
-            var alanOgeleri = ClinicHelpers.Sifreli[v].Where(x => acik.TryGetValue(x.alan, out var d) && !Cevir.Bos(d))
-                .Select(x => ((string, object))(x.ad, acik[x.alan])).ToArray();
+            var alanOgeleri = ClinicHelpers.Sifreli[v].Where(x => acik.TryGetValue(x.Item1, out var d) && !Cevir.Bos(d))
+                .Select(x => ((string, object))(x.Item2, acik[x.Item1])).ToArray();
             System.Windows.UIElement durum = v == "seans_notu"
                 ? k.Bool("kilitli") ? Rozet("Kilitli · yalnızca ek eklenebilir", "mor")
                   : ClinicHelpers.NotSuresiDoldu(k) ? Rozet("72 saat doldu · kilitlenecek", "turuncu")
@@ -284,7 +284,7 @@ namespace DanisanDefteri
                     var puan = (int)Cevir.Tam(c);
                     // When no option has this score, the raw answer is used as the label. The
                     // score is always appended in parentheses.
-                    var etiket = (olcek.Secenekler.Where(s => s.puan == puan).Select(s => s.ad).FirstOrDefault() ?? c)
+                    var etiket = (olcek.Secenekler.Where(s => s.Puan == puan).Select(s => s.Metin).FirstOrDefault() ?? c)
                         + " (" + puan.ToString(Inv) + ")";
                     cevapGoster = risk
                         ? Yatay(6, Yazi(etiket, false, 13, false), Rozet("Risk maddesi", "kirmizi"))

@@ -48,7 +48,7 @@ namespace DanisanDefteri
             // dictionary and the table always have at least one column and the division by the
             // column count never divides by zero.
             if (sutunlar.Count == 0) sutunlar = new List<string> { "her_gun" };
-            var ogunler = ClinicHelpers.Ogun.Where(o => kalemler.Any(k => k.Metin("ogun") == o.kod)).ToList();
+            var ogunler = ClinicHelpers.Ogun.Where(o => kalemler.Any(k => k.Metin("ogun") == o.Kod)).ToList();
 
             // Each day column keeps four running sums in this fixed index order: 0 kcal, 1
             // protein, 2 carbohydrate, 3 fat.
@@ -118,15 +118,15 @@ namespace DanisanDefteri
             var satirlar = new List<object[]>();
             foreach (var o in ogunler)
             {
-                var cells = new List<object> { Ui.Kalin(o.ad) };
+                var cells = new List<object> { Ui.Kalin(o.Ad) };
                 // When a meal has any non-A alternative, every row of that meal shows its letter,
                 // including A, so the options can be told apart; a meal with only A rows shows no
                 // letter.
-                bool atNum = kalemler.Any(x => x.Metin("ogun") == o.kod && GetAlternativeKey(x) != "a");
+                bool atNum = kalemler.Any(x => x.Metin("ogun") == o.Kod && GetAlternativeKey(x) != "a");
                 foreach (var g in sutunlar)
                 {
                     var panel = new StackPanel();
-                    foreach (var k in kalemler.Where(k => k.Metin("ogun") == o.kod && (GetDayKey(k) == "her_gun" || k.Metin("gun") == g)))
+                    foreach (var k in kalemler.Where(k => k.Metin("ogun") == o.Kod && (GetDayKey(k) == "her_gun" || k.Metin("gun") == g)))
                     {
                         var besin = besinler.TryGetValue(k.Tam("besin_id"), out var bb) ? bb : null;
                         string alt = GetAlternativeKey(k).ToUpperInvariant();
@@ -172,7 +172,7 @@ namespace DanisanDefteri
             if (degisim.Count > 0)
                 ozet.Children.Add(Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Değişim grubu"), new TabloSutunu("Günlük değişim", Sagdan: true) },
                     degisim.Select(kv => new object[] { ClinicHelpers.Degisim.TryGetValue(kv.Key, out var gad) ? gad : kv.Key, Tr.SayiKisa(Cevir.DoubleOndalik(kv.Value / sutunlar.Count), 1) }),
-                    bosUyari: "Kayıt bulunamadı."), "Değişim (exchange) özeti"));
+                    bosMetni: "Kayıt bulunamadı."), "Değişim (exchange) özeti"));
 
             bool onayli = ClinicHelpers.OnayliPlan.Contains(plan.Metin("durum"));
             var eylem = Ui.Dikey(10);

@@ -53,7 +53,7 @@ public static class OlcekUygulaSayfasi
                 "sonraki_tarih ASC", 30);
             icerik.Children.Add(Ui.Uyari("PHQ-9 ve GAD-7 kamu kullanımına açık tarama ölçekleridir; tanı aracı değildir. Lisanslı ölçeklerin içeriği programla dağıtılmaz.", variant: "bilgi"));
             icerik.Children.Add(Ui.Kart(Ui.Tablo(
-                new[] { new TabloSutunu("Danışan", Esnek: "1.3*"), new TabloSutunu("Ölçek", Esnek: "1.5*"), new TabloSutunu("Son uygulama", Esnek: "1.6*"), new TabloSutunu("Tekrar zamanı"), new TabloSutunu(string.Empty) },
+                new[] { new TabloSutunu("Danışan", Genis: "1.3*"), new TabloSutunu("Ölçek", Genis: "1.5*"), new TabloSutunu("Son uygulama", Genis: "1.6*"), new TabloSutunu("Tekrar zamanı"), new TabloSutunu(string.Empty) },
                 tekrar.Select(k =>
                 {
                     // A positive value means the repeat date has already passed by that many days;
@@ -67,7 +67,7 @@ public static class OlcekUygulaSayfasi
                         Ui.Yatay(6, Ui.Yazi(Tr.TarihBicim(k["sonraki_tarih"]), false, 13, false, false), gecmis > 0 ? Ui.Rozet($"{gecmis.ToString(Inv)} gün geçti", "kirmizi", true) : Ui.Rozet("yaklaşıyor", "sari", true)),
                         Ui.Buton("Uygula", "hayalet", "liste", () => ApplyParameters(didD.ToString(Inv), ok))
                     ];
-                }).ToList(), emptyText: "Önümüzdeki 7 gün içinde tekrar zamanı gelen ölçek yok."), "Tekrar zamanı gelen ölçekler"));
+                }).ToList(), bosMetni: "Önümüzdeki 7 gün içinde tekrar zamanı gelen ölçek yok."), "Tekrar zamanı gelen ölçekler"));
             return new SayfaIcerigi(icerik);
         }
         var d0 = app.Bul("danisan", danisanId)!;
@@ -76,7 +76,7 @@ public static class OlcekUygulaSayfasi
         var grup = "olcek_" + Guid.NewGuid().ToString("N");
         var secimler = new List<RadioButton[]>();
         var sutunlar = new List<TabloSutunu> { new("#"), new("Madde", false, "*", 260, true) };
-        sutunlar.AddRange(olcek.Secenekler.Select(s => new TabloSutunu($"{s.Etiket} ({s.Puan.ToString(Inv)})")));
+        sutunlar.AddRange(olcek.Secenekler.Select(s => new TabloSutunu($"{s.Metin} ({s.Puan.ToString(Inv)})")));
         var satirlar = new List<object[]>();
         for (var n = 0; n < olcek.Maddeler.Length; n++)
         {
@@ -127,7 +127,7 @@ public static class OlcekUygulaSayfasi
             Ui.Tablo(sutunlar, satirlar),
             Ui.Form((yorum, AlanGenisligi.Tam)),
             kaydet);
-        var bantlar = Ui.Rozet("Şiddet bantları: " + string.Join(" · ", olcek.Bantlar.Select(x => $"{x.Alt.ToString(Inv)}–{x.Ust.ToString(Inv)} {x.Adi}")), "gri", true);
+        var bantlar = Ui.Rozet("Şiddet bantları: " + string.Join(" · ", olcek.Bantlar.Select(x => $"{x.Alt.ToString(Inv)}–{x.Ust.ToString(Inv)} {x.Siddet}")), "gri", true);
         icerik.Children.Add(Ui.Kart(form, olcek.Ad, bantlar));
         // Önceki uygulamalar + seyir grafiği
         var gecmis = app.Listele("olcek_uygulama", new Kosul { ["danisan_id"] = danisanId, ["olcek_kodu"] = kod }, "tarih ASC");
@@ -139,7 +139,7 @@ public static class OlcekUygulaSayfasi
             var satirlar2 = tersten.Select(u => (object?[])[Ui.Baglanti(Tr.TarihSaatBicim(u["tarih"]), () => Gezgin.Ac("olcek_uygulama", u.Id)), u.Metin("toplam_puan"), u.Metin("siddet_duzeyi"), u["degisim"] is DBNull or null ? "—" : ClinicHelpers.Isaretli(u.Ondalik("degisim")), u.Bool("risk_uyarisi") ? Ui.Rozet("Risk", "kirmizi", true) : null]).ToList();
             var gecmisKart = Ui.Kart(Ui.Dikey(12,
                 Ui.CubukGrafik(seri, "sayi", 150, "ana"),
-                Ui.Tablo(new[] { new TabloSutunu("Tarih", Esnek: "*"), new TabloSutunu("Puan", true), new TabloSutunu("Şiddet", Esnek: "*"), new TabloSutunu("Değişim", true), new TabloSutunu(string.Empty) }, satirlar2, null, i => Gezgin.Ac("olcek_uygulama", tersten[i].Id), "Kayıt bulunamadı.", true, null, false)), "Puan seyri");
+                Ui.Tablo(new[] { new TabloSutunu("Tarih", Genis: "*"), new TabloSutunu("Puan", true), new TabloSutunu("Şiddet", Genis: "*"), new TabloSutunu("Değişim", true), new TabloSutunu(string.Empty) }, satirlar2, null, i => Gezgin.Ac("olcek_uygulama", tersten[i].Id), "Kayıt bulunamadı.", true, null, false)), "Puan seyri");
             icerik.Children.Add(gecmisKart);
         }
         return new SayfaIcerigi(icerik) { AltBaslik = (d0?.Metin("ad_soyad") ?? string.Empty) + " · " + olcek.Ad };

@@ -76,9 +76,9 @@ public static class TakvimMasasiSayfasi
             Ui.Buton("Göster", "ikincil", "ara", () =>
                 Navigate((gunGirdi.Deger ?? DateTime.ParseExact(tarih, "yyyy-MM-dd", Inv)).ToString("yyyy-MM-dd", Inv),
                     uzmanSecim.SeciliDeger ?? "hepsi", sekme)),
-            Ui.Buton("‹ Önceki gün", "hayalet", on: () => Navigate(Tr.TarihEkle(tarih, -1), secili, sekme)),
-            Ui.Buton("Bugün", "hayalet", on: () => Navigate(Tr.Bugun(), secili, sekme)),
-            Ui.Buton("Sonraki gün ›", "hayalet", on: () => Navigate(Tr.TarihEkle(tarih, 1), secili, sekme)),
+            Ui.Buton("‹ Önceki gün", "hayalet", basinca: () => Navigate(Tr.TarihEkle(tarih, -1), secili, sekme)),
+            Ui.Buton("Bugün", "hayalet", basinca: () => Navigate(Tr.Bugun(), secili, sekme)),
+            Ui.Buton("Sonraki gün ›", "hayalet", basinca: () => Navigate(Tr.TarihEkle(tarih, 1), secili, sekme)),
         })
         {
             if (oge is FrameworkElement kenar)
@@ -434,11 +434,11 @@ public static class TakvimMasasiSayfasi
         }
 
         var dugmeler = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
-        var ayrinti = Kucuk(Ui.Buton("Kayıt", "baglanti", on: () => Gezgin.Ac("randevu", r.Id)));
+        var ayrinti = Kucuk(Ui.Buton("Kayıt", "baglanti", basinca: () => Gezgin.Ac("randevu", r.Id)));
         dugmeler.Children.Add(ayrinti);
         void AddStatusButton(string yeni, string etiket, string tur)
         {
-            dugmeler.Children.Add(Kucuk(Ui.Buton(etiket, tur, on: () => DurumDegistir(app, b, r.Id, yeni))));
+            dugmeler.Children.Add(Kucuk(Ui.Buton(etiket, tur, basinca: () => DurumDegistir(app, b, r.Id, yeni))));
         }
 
         if (yazabilir)
