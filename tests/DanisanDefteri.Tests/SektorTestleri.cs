@@ -16,13 +16,16 @@ public class SektorTestleri
     }
 
     [Fact]
-    public void Karar_testlerinin_hepsi_gecer()
+    public void Program_test_argumaniyla_alti_karar_testini_calistirir_ve_hepsi_gecer()
     {
-        var d = new Davranis();
-        new DanisanDefteriSektoru().Davranislar(d);
-        var sonuclar = KararTestleri.Calistir(d, Sema.Yukle(typeof(DanisanDefteriSektoru).Assembly));
-        Assert.Equal(6, sonuclar.Count);
-        var hatalar = sonuclar.Where(s => !s.Gecti).Select(s => s.Ad + ": " + s.Mesaj).ToList();
-        Assert.True(hatalar.Count == 0, string.Join("\n", hatalar));
+        var yazi = new StringWriter();
+        var onceki = Console.Out;
+        Console.SetOut(yazi);
+        int hatali;
+        try { hatali = CY.Arayuz.Baslat.Calistir(new DanisanDefteriSektoru(), new[] { "--test" }); }
+        finally { Console.SetOut(onceki); }
+        // The output names each failed test with its message.
+        Assert.True(hatali == 0, yazi.ToString());
+        Assert.Contains("6 passed, 0 failed", yazi.ToString());
     }
 }
