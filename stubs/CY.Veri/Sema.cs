@@ -81,7 +81,7 @@ public sealed class Alan
     public bool Zorunlu { get; set; }
     /// <summary>An SQL expression over the same row, recomputed after every save.</summary>
     public string? Formul { get; set; }
-    /// <summary>Column default (flags).</summary>
+    /// <summary>Prefilled on new-record forms; a number is also the column default (flags).</summary>
     public JsonElement? Varsayilan { get; set; }
     /// <summary>A form-only value that the save hooks read and no column keeps.</summary>
     public bool Gecici { get; set; }
