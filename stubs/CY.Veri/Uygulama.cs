@@ -262,7 +262,6 @@ public sealed class Uygulama : IDisposable
             "zaman" => Tr.TarihSaatBicim(deger),
             "para" => Tr.ParaBicim(deger),
             "ondalik" => Tr.SayiKisa(deger, 2),
-            "sifreli" => Cevir.Metin(deger),
             _ => Cevir.Metin(deger),
         };
     }

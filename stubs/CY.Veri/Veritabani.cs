@@ -38,12 +38,12 @@ public sealed class Veritabani : IDisposable
             else metin.Append(c);
         }
         k.CommandText = metin.ToString();
-        for (int i = 0; i < p.Length; i++) k.Parameters.AddWithValue("@p" + i, Deger(p[i]));
+        for (int i = 0; i < p.Length; i++) k.Parameters.AddWithValue("@p" + i, Baglanacak(p[i]));
         return k;
     }
 
     /// <summary>A value as SQLite stores it.</summary>
-    internal static object Deger(object? v) => v switch
+    static object Baglanacak(object? v) => v switch
     {
         null or DBNull => DBNull.Value,
         bool b => b ? 1L : 0L,
