@@ -16,6 +16,14 @@ public class KuralTestleri
         return id;
     }
 
+    /// <summary>A database without demo data, holding one expert.</summary>
+    static Ortam UzmanliOrtam()
+    {
+        var o = new Ortam(demo: false);
+        o.App.Kaydet("uzman", new Kayit { ["ad_soyad"] = "Test Uzman" });
+        return o;
+    }
+
     static object? Sanal(Ortam o, string v, string alan, Kayit k) =>
         o.Davranis.Sanallar[v].Single(s => s.Alan == alan).Hesap(k, o.App);
 
@@ -34,9 +42,8 @@ public class KuralTestleri
     [Fact]
     public void Danisan_mukerrer_telefon_ve_kurumsal_unvan()
     {
-        using var o = new Ortam(demo: false);
+        using var o = UzmanliOrtam();
         var app = o.App;
-        app.Kaydet("uzman", new Kayit { ["ad_soyad"] = "Test Uzman" });
         YeniDanisan(app, "Bir", "0532 111 22 33");
         Assert.Throws<Hata>(() => YeniDanisan(app, "İki", "+90 (532) 111 2233"));
         var ikinci = YeniDanisan(app, "İki", "05321112233", new Kayit { ["ayni_telefon_onay"] = 1 });
@@ -48,9 +55,8 @@ public class KuralTestleri
     [Fact]
     public void Onam_surumu_geri_cekme_ve_paylasim()
     {
-        using var o = new Ortam(demo: false);
+        using var o = UzmanliOrtam();
         var app = o.App;
-        app.Kaydet("uzman", new Kayit { ["ad_soyad"] = "Test Uzman" });
         var d = YeniDanisan(app, "Onam", "0532 000 00 01");
         var kvkk = app.Listele("onam_kaydi", new Kosul { ["danisan_id"] = d }).Single();
         Assert.Equal("v2026.1", kvkk.Metin("metin_surumu"));
@@ -132,9 +138,8 @@ public class KuralTestleri
     [Fact]
     public void Olcum_farklari_silmede_yenilenir_ve_bel_oranlari()
     {
-        using var o = new Ortam(demo: false);
+        using var o = UzmanliOrtam();
         var app = o.App;
-        app.Kaydet("uzman", new Kayit { ["ad_soyad"] = "Test Uzman" });
         var d = YeniDanisan(app, "Ölçüm", "0532 000 00 05");
         long Olc(int gun, decimal kilo) => app.Kaydet("olcum", new Kayit
             { ["danisan_id"] = d, ["tarih"] = Tr.TarihEkle(Tr.Bugun(), gun), ["kilo_kg"] = kilo, ["boy_cm"] = 160, ["bel_cm"] = 80, ["kalca_cm"] = 100 });
