@@ -99,14 +99,14 @@ internal sealed record Girdi(string Ad, string Tip, FrameworkElement Kontrol, Fu
         }
     }
 
-    /// <summary>The records of a referenced table inside its access condition, named like GorunumAdi (the naming field, else "#id").</summary>
+    /// <summary>The records of a referenced table inside the sector's list condition, named like GorunumAdi (the naming field, else "#id").</summary>
     static List<(object Deger, string Etiket)> KayitSecenekleri(Uygulama app, string tablo)
     {
         if (tablo == "sistem_kullanici")
             return app.Db.Satirlar("SELECT `id`, `ad_soyad` FROM `sistem_kullanici` ORDER BY `ad_soyad`")
                 .Select(r => ((object)r.Id, r.Metin("ad_soyad"))).ToList();
         var g = app.Tanim.Tablo(tablo).Gorunum;
-        return app.Listele(tablo, app.Motor.ErisimKosulu(tablo))
+        return app.Listele(tablo, app.Motor.ListeKosulu(tablo))
             .Select(r => ((object)r.Id, g != null && !r[g].Bos() ? r.Metin(g) : "#" + r.Id))
             .OrderBy(s => s.Item2, StringComparer.Create(new CultureInfo("tr-TR"), true)).ToList();
     }

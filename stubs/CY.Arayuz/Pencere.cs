@@ -341,6 +341,8 @@ internal static class Ekranlar
         var baslik = SayfaBasligi(app, ad, rapor);
         if (!(rapor ? app.Davranis.Raporlar : app.Davranis.Sayfalar).TryGetValue(ad, out var f))
             return Ui.Dikey(16, Cizim.BaslikSatiri(baslik, null, Array.Empty<UIElement>()), Cizim.Hatali("Bu sayfa kayıtlı değil: " + ad));
+        if (!rapor && app.Tanim.Sayfalar.GetValueOrDefault(ad)?.Tablo is { } tablo && !app.Kimlik.Izin(tablo, "oku"))
+            return Ui.Dikey(16, Cizim.BaslikSatiri(baslik, null, Array.Empty<UIElement>()), Cizim.Hatali("Bu sayfayı görme yetkiniz yok."));
         object? sonuc;
         try { sonuc = f(app, b); }
         catch (Exception x) when (!Kabuk.EkranKipi) { sonuc = Cizim.Hatali(KayitIslemleri.HataMetni(x)); }

@@ -102,6 +102,9 @@ public sealed class AyarTanim
 public sealed class SayfaTanim
 {
     public string Baslik { get; set; } = string.Empty;
-    /// <summary>The table whose record view opens this page or prints this document.</summary>
+    /// <summary>
+    /// The table whose record view opens this page or prints this document; a page is offered and
+    /// drawn only to users who may read it.
+    /// </summary>
     public string? Tablo { get; set; }
 }

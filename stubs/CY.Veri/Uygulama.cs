@@ -300,13 +300,18 @@ public sealed class Kimlik
     }
 }
 
-/// <summary>Access rules: the list condition a sector registers per table.</summary>
+/// <summary>Access rules: the role matrix and the list condition a sector registers per table.</summary>
 public sealed class Motor
 {
     readonly Uygulama app;
     internal Motor(Uygulama app) => this.app = app;
 
-    public Kosul? ErisimKosulu(string varlik) => app.Davranis.ListeKosullari.TryGetValue(varlik, out var f) ? f(app) : null;
+    /// <summary>No rows when the user may not read the table, else the sector's list condition.</summary>
+    public Kosul? ErisimKosulu(string varlik) =>
+        app.Kimlik.Izin(varlik, "oku") ? ListeKosulu(varlik) : new Kosul { ["id"] = Array.Empty<long>() };
+
+    /// <summary>The sector's list condition alone (the record drop-downs of a form).</summary>
+    public Kosul? ListeKosulu(string varlik) => app.Davranis.ListeKosullari.TryGetValue(varlik, out var f) ? f(app) : null;
 
     /// <summary>Read permission on the table and the row inside its list condition.</summary>
     public bool ErisimVar(string varlik, long id) =>

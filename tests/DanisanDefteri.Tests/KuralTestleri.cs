@@ -214,6 +214,23 @@ public class KuralTestleri
     }
 
     [Fact]
+    public void Risk_panosu_olcek_okuyamayan_role_bos_uzmana_kendi_sonuclari()
+    {
+        using var o = new Ortam();
+        var app = o.App;
+        // The query of DdArayuz.PanoRisk.
+        List<Kayit> Risk() => app.Listele("olcek_uygulama", new Kosul { ["risk_uyarisi"] = 1, ["tarih >="] = Tr.TarihEkle(Tr.Bugun(), -30, "day") }
+            + app.Motor.ErisimKosulu("olcek_uygulama"), "tarih DESC", 8);
+        o.Giris("sekreter@demo.local");
+        Assert.Empty(Risk());
+        o.Giris("psikolog@demo.local");
+        var u = ClinicHelpers.UzmanId(app);
+        var liste = Risk();
+        Assert.NotEmpty(liste);
+        Assert.All(liste, r => Assert.Equal(u, r.Tam("uzman_id")));
+    }
+
+    [Fact]
     public void Sektor_ayari_varsayilan_ve_kayitli_deger()
     {
         using var o = new Ortam(demo: false);
