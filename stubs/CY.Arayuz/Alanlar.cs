@@ -73,14 +73,17 @@ public sealed class SayiAlani : SecimAlani
         AlanParca.Yardim(this, ornek);
     }
 
-    /// <summary>The typed number (Turkish or invariant notation) rounded to the decimals and kept within min and max; null when empty or not a number.</summary>
+    /// <summary>
+    /// The typed number (Turkish or invariant notation; an integer box reads "1.500" as thousands) rounded to the
+    /// decimals and kept within min and max; null when empty or not a number.
+    /// </summary>
     public decimal? Deger
     {
         get
         {
             var s = kutu.Text.Trim();
-            if (!Cevir.SayisalMi(s)) return null;
-            var d = Math.Round(Cevir.Ondalik(s), basamak, MidpointRounding.AwayFromZero);
+            if ((basamak == 0 ? Girdi.Binlikli(s) : Cevir.SayisalMi(s) ? Cevir.Ondalik(s) : (decimal?)null) is not { } sayi) return null;
+            var d = Math.Round(sayi, basamak, MidpointRounding.AwayFromZero);
             if (min is { } a && d < a) d = a;
             if (max is { } b && d > b) d = b;
             return d;

@@ -46,15 +46,24 @@ internal sealed record Girdi(string Ad, string Tip, FrameworkElement Kontrol, Fu
                 return new(ad, a.Tip, t, () => t.Text.Trim() is not { Length: > 0 } s ? null
                     : Cevir.Tarih(s)?.ToString("yyyy-MM-dd HH:mm:ss", Inv) ?? throw new Hata($"{etiket}: tarih ve saati yyyy-aa-gg ss:dd biçiminde yazın."));
             }
+            case "saat":
+            {
+                var t = new TextBox { Text = Cevir.Metin(deger), ToolTip = "ss:dd" };
+                return new(ad, a.Tip, t, () => t.Text.Trim() is not { Length: > 0 } s ? null
+                    : DateTime.TryParseExact(s.Replace('.', ':'), new[] { "H:mm", "HH:mm" }, Inv, DateTimeStyles.None, out var z) ? z.ToString("HH:mm", Inv)
+                    : throw new Hata($"{etiket}: saati ss:dd biçiminde yazın (ör. 09:00)."));
+            }
             case "tam" or "ondalik" or "para":
             {
-                var t = new TextBox { Text = Cevir.Metin(deger) };
+                // Integers and money are written and read in Turkish notation ("9.000" is nine thousand).
+                var t = new TextBox { Text = a.Tip != "ondalik" && !deger.Bos() ? Cevir.Ondalik(deger).ToString("0.##", Tr.Kultur) : Cevir.Metin(deger) };
                 return new(ad, a.Tip, t, () =>
                 {
                     var s = t.Text.Trim();
                     if (s.Length == 0) return null;
-                    if (!Cevir.SayisalMi(s)) throw new Hata($"{etiket}: bir sayı yazın.");
-                    return a.Tip == "tam" ? Cevir.Tam(s) : Cevir.Ondalik(s);
+                    var sayi = a.Tip == "ondalik" ? (Cevir.SayisalMi(s) ? Cevir.Ondalik(s) : (decimal?)null) : Binlikli(s);
+                    if (sayi is not { } x) throw new Hata($"{etiket}: bir sayı yazın.");
+                    return a.Tip == "tam" ? Cevir.Tam(x) : x;
                 });
             }
             case "secim":
@@ -98,6 +107,9 @@ internal sealed record Girdi(string Ad, string Tip, FrameworkElement Kontrol, Fu
             }
         }
     }
+
+    /// <summary>A number in Turkish notation: "." groups thousands, "," is the decimal comma; null when unreadable.</summary>
+    internal static decimal? Binlikli(string s) => decimal.TryParse(s, NumberStyles.Number, Tr.Kultur, out var x) ? x : null;
 
     /// <summary>The records of a referenced table inside the sector's list condition, named like GorunumAdi (the naming field, else "#id").</summary>
     static List<(object Deger, string Etiket)> KayitSecenekleri(Uygulama app, string tablo)
@@ -268,7 +280,9 @@ internal static class KayitFormu
             var sonuc = new List<Kayit>();
             foreach (var (asil, girdiler) in satirlar)
             {
-                var r = asil.Kopya();
+                // A row whose referenced record changed (another food) starts like a new row: the stored
+                // values that came from the old record do not go with it.
+                var r = girdiler.Any(g => g.Tip == "ref" && Cevir.Tam(g.Oku()) != Cevir.Tam(asil[g.Ad])) ? new Kayit() : asil.Kopya();
                 foreach (var g in girdiler) r[g.Ad] = g.Oku();
                 // A row left empty (flags aside) is not saved.
                 if (girdiler.Any(g => g.Tip != "bayrak" && r[g.Ad] != null)) sonuc.Add(r);

@@ -616,10 +616,11 @@ public static class Ui
         var g = new Grid();
         foreach (var w in new[] { new GridLength(1, GridUnitType.Star), new GridLength(16), new GridLength(1, GridUnitType.Star) })
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = w });
-        int satir = -1, sutun = 2;
+        // sutun is the grid column of the next field: 0 or 2 (column 1 is the gap); past 2 a new row opens.
+        int satir = -1, sutun = 4;
         foreach (var (alan, genislik) in alanlar)
         {
-            if (genislik == AlanGenisligi.Tam || sutun >= 2)
+            if (genislik == AlanGenisligi.Tam || sutun > 2)
             {
                 g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 (satir, sutun) = (satir + 1, 0);
@@ -628,7 +629,7 @@ public static class Ui
             Grid.SetRow(alan, satir);
             Grid.SetColumn(alan, sutun);
             Grid.SetColumnSpan(alan, genislik == AlanGenisligi.Tam ? 3 : 1);
-            sutun = genislik == AlanGenisligi.Tam ? 2 : sutun + 2;
+            sutun = genislik == AlanGenisligi.Tam ? 4 : sutun + 2;
             g.Children.Add(alan);
         }
         return g;

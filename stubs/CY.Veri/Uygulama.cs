@@ -86,7 +86,7 @@ public sealed class Uygulama : IDisposable
         : new List<Kayit>();
 
     /// <summary>
-    /// Saves in one transaction: merge with the stored row, KaydetOnce hooks, required fields, the row
+    /// Saves in one transaction: merge with the stored row, KaydetOnce hooks, required fields (of the child rows too), the row
     /// (numbered on insert), child rows when <paramref name="kalemler"/> is given, formulas, KaydetSonra
     /// hooks, audit row and notice. Returns the id.
     /// </summary>
@@ -103,6 +103,11 @@ public sealed class Uygulama : IDisposable
 
             var hatalar = t.Alanlar.Where(a => a.Value.Zorunlu && k[a.Key].Bos())
                 .ToDictionary(a => a.Key, a => $"{a.Value.Etiket} zorunludur.");
+            // Child rows: the key is filled below; each other required field is named with its row.
+            if (kalemler != null && t.Alt is { } ust)
+                foreach (var (kalem, i) in kalemler.Select((x, i) => (x, i + 1)))
+                    foreach (var (ad, a) in Tanim.Tablo(ust.Tablo).Alanlar.Where(a => a.Value.Zorunlu && a.Key != ust.Anahtar && kalem[a.Key].Bos()))
+                        hatalar[$"{ust.Tablo}.{i}.{ad}"] = $"{i}. satır: {a.Etiket} zorunludur.";
             if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
 
             var kolonlar = t.Kolonlar.Select(a => a.Key).Where(k.ContainsKey).ToList();

@@ -47,6 +47,23 @@ public class KayitHattiTestleri
     }
 
     [Fact]
+    public void Besini_secilmemis_diyet_kalemi_satiri_ve_alaniyla_reddedilir()
+    {
+        var (o, _, _) = Hazirla();
+        using var __ = o;
+        var besin = o.App.Kaydet("besin", new Kayit { ["ad"] = "Yulaf", ["enerji_kcal_100g"] = 380, ["olcu_gram"] = 10 });
+        var plan = new Kayit { ["sablon_mu"] = 1, ["sablon_adi"] = "Şablon", ["hedef_kcal"] = 1800, ["durum"] = "taslak" };
+        var kalemler = new List<Kayit>
+        {
+            new() { ["ogun"] = "kahvalti", ["besin_id"] = besin, ["miktar"] = 4 },
+            new() { ["ogun"] = "ogle", ["miktar"] = 2 },
+        };
+        var e = Assert.Throws<DogrulamaHatasi>(() => o.App.Kaydet("diyet_plani", plan, null, kalemler));
+        Assert.Equal("2. satır: Besin zorunludur.", Assert.Single(e.Hatalar).Value);
+        Assert.Equal(0, o.App.Say("diyet_plani", null));
+    }
+
+    [Fact]
     public void Bos_baglanti_null_saklanir_ve_formul_duzenlemede_yenilenir()
     {
         var (o, d, u) = Hazirla();
