@@ -107,8 +107,8 @@ internal sealed class AnaPencere : Window
         var tablolar = app.Tanim.Tablolar.Where(t => !altlar.Contains(t.Key) && t.Key != "not_erisim" && kimlik.Izin(t.Key, "oku")).ToList();
         if (tablolar.Count > 0) Baslik("KAYITLAR");
         foreach (var (v, t) in tablolar) Oge(t.Baslik.Length > 0 ? t.Baslik : v, () => Ekranlar.Liste(v));
-        // A page tied to a table is offered to roles that may read that table.
-        var sayfalar = app.Davranis.Sayfalar.Keys.Where(s => app.Tanim.Sayfalar.GetValueOrDefault(s)?.Tablo is not { } tb || kimlik.Izin(tb, "oku")).ToList();
+        // A page tied to a table (Yetki, else Tablo) is offered to roles that may read that table.
+        var sayfalar = app.Davranis.Sayfalar.Keys.Where(s => app.Tanim.Sayfalar.GetValueOrDefault(s)?.YetkiTablosu is not { } tb || kimlik.Izin(tb, "oku")).ToList();
         if (sayfalar.Count > 0) Baslik("SAYFALAR");
         foreach (var s in sayfalar) Oge(Ekranlar.SayfaBasligi(app, s, false), () => Ekranlar.Sayfa(s, null, null));
         if (app.Davranis.Raporlar.Count > 0) Baslik("RAPORLAR");
@@ -341,7 +341,7 @@ internal static class Ekranlar
         var baslik = SayfaBasligi(app, ad, rapor);
         if (!(rapor ? app.Davranis.Raporlar : app.Davranis.Sayfalar).TryGetValue(ad, out var f))
             return Ui.Dikey(16, Cizim.BaslikSatiri(baslik, null, Array.Empty<UIElement>()), Cizim.Hatali("Bu sayfa kayıtlı değil: " + ad));
-        if (!rapor && app.Tanim.Sayfalar.GetValueOrDefault(ad)?.Tablo is { } tablo && !app.Kimlik.Izin(tablo, "oku"))
+        if (!rapor && app.Tanim.Sayfalar.GetValueOrDefault(ad)?.YetkiTablosu is { } tablo && !app.Kimlik.Izin(tablo, "oku"))
             return Ui.Dikey(16, Cizim.BaslikSatiri(baslik, null, Array.Empty<UIElement>()), Cizim.Hatali("Bu sayfayı görme yetkiniz yok."));
         object? sonuc;
         try { sonuc = f(app, b); }

@@ -102,9 +102,11 @@ public sealed class AyarTanim
 public sealed class SayfaTanim
 {
     public string Baslik { get; set; } = string.Empty;
-    /// <summary>
-    /// The table whose record view opens this page or prints this document; a page is offered and
-    /// drawn only to users who may read it.
-    /// </summary>
+    /// <summary>The table whose record view opens this page or prints this document.</summary>
     public string? Tablo { get; set; }
+    /// <summary>A page is offered and drawn only to users who may read this table (default: <see cref="Tablo"/>).</summary>
+    public string? Yetki { get; set; }
+
+    [JsonIgnore]
+    public string? YetkiTablosu => Yetki ?? Tablo;
 }
