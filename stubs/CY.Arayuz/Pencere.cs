@@ -20,6 +20,8 @@ internal sealed class AnaPencere : Window
     readonly TextBlock bildirimMetni = new() { TextWrapping = TextWrapping.Wrap };
     readonly DispatcherTimer sayac = new() { Interval = TimeSpan.FromSeconds(5) };
     readonly List<Button> menu = new();
+    // The notice bar shows a warning or an error.
+    bool agir;
 
     /// <summary>True when the user signed out (the shell shows the sign-in again).</summary>
     public bool CikisYapildi { get; private set; }
@@ -105,8 +107,12 @@ internal sealed class AnaPencere : Window
         // Child tables (diyet_kalem) are edited inside their parent; the access log is not a list to browse.
         var altlar = app.Tanim.Tablolar.Values.Select(t => t.Alt?.Tablo).OfType<string>().ToHashSet();
         var tablolar = app.Tanim.Tablolar.Where(t => !altlar.Contains(t.Key) && t.Key != "not_erisim" && kimlik.Izin(t.Key, "oku")).ToList();
-        if (tablolar.Count > 0) Baslik("KAYITLAR");
-        foreach (var (v, t) in tablolar) Oge(t.Baslik.Length > 0 ? t.Baslik : v, () => Ekranlar.Liste(v));
+        foreach (var (grup, tanim) in new[] { ("KAYITLAR", false), ("TANIMLAR", true) })
+        {
+            var grupta = tablolar.Where(t => t.Value.Tanim == tanim).ToList();
+            if (grupta.Count > 0) Baslik(grup);
+            foreach (var (v, t) in grupta) Oge(t.Baslik.Length > 0 ? t.Baslik : v, () => Ekranlar.Liste(v));
+        }
         // A page tied to a table (Yetki, else Tablo) is offered to roles that may read that table.
         var sayfalar = app.Davranis.Sayfalar.Keys.Where(s => app.Tanim.Sayfalar.GetValueOrDefault(s)?.YetkiTablosu is not { } tb || kimlik.Izin(tb, "oku")).ToList();
         if (sayfalar.Count > 0) Baslik("SAYFALAR");
@@ -153,20 +159,26 @@ internal sealed class AnaPencere : Window
         geri.IsEnabled = geriVar;
     }
 
-    /// <summary>A notice from <see cref="Uygulama.Bildir"/>: shown at the top for a few seconds.</summary>
+    /// <summary>
+    /// A notice from <see cref="Uygulama.Bildir"/>: shown at the top for a few seconds. While the bar shows a
+    /// warning or an error, later notices are added under it, so a save's own success notice does not hide it.
+    /// </summary>
     void Bildir(string tur, string mesaj)
     {
-        bildirimMetni.Text = mesaj;
-        bildirim.SetResourceReference(Border.BorderBrushProperty, tur switch
-        {
-            "basari" => "OkBrush",
-            "uyari" => "WarnBrush",
-            "hata" => "DangerBrush",
-            _ => "AccentBrush",
-        });
+        var ekle = bildirim.Visibility == Visibility.Visible && agir;
+        bildirimMetni.Text = ekle ? bildirimMetni.Text + "\n" + mesaj : mesaj;
+        if (!ekle || tur == "hata")
+            bildirim.SetResourceReference(Border.BorderBrushProperty, tur switch
+            {
+                "basari" => "OkBrush",
+                "uyari" => "WarnBrush",
+                "hata" => "DangerBrush",
+                _ => "AccentBrush",
+            });
+        agir = ekle || tur is "uyari" or "hata";
         bildirim.Visibility = Visibility.Visible;
         sayac.Stop();
-        sayac.Interval = TimeSpan.FromSeconds(tur == "hata" ? 10 : 5);
+        sayac.Interval = TimeSpan.FromSeconds(agir ? 10 : 5);
         sayac.Start();
     }
 }
@@ -353,30 +365,53 @@ internal static class Ekranlar
 
     // ── Administration ─────────────────────────────────────────────────────
 
-    /// <summary>The office name and the schema's sector settings, saved with AyarYaz.</summary>
+    /// <summary>
+    /// The office's name, address and phone (printed on documents), and under "Program ayarları" the schema's
+    /// sector settings (a drop-down where the schema lists options), saved with AyarYaz.
+    /// </summary>
     internal static void Ayarlar()
     {
         if (Kabuk.App is not { } app) return;
         Goster(null, Ayarlar, () =>
         {
             if (!app.Kimlik.Yonetici) return Cizim.Hatali("Ayarları yalnızca yönetici değiştirebilir.");
-            var kutular = new List<(string Anahtar, TextBox Kutu)>();
-            var satirlar = new List<(string, UIElement)>();
-            void Ekle(string anahtar, string etiket, string deger)
+            var okuyucular = new List<(string Anahtar, Func<string> Oku)>();
+            var ofis = new List<(string, UIElement)>();
+            var program = new List<(string, UIElement)>();
+            void Ekle(List<(string, UIElement)> satirlar, string anahtar, string etiket, string deger, IReadOnlyDictionary<string, string>? secenekler = null)
             {
+                if (secenekler is { Count: > 0 })
+                {
+                    var c = new ComboBox { Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
+                    // A stored value outside the options keeps its own entry, so saving does not change it.
+                    foreach (var (kod, ad) in deger.Length > 0 && !secenekler.ContainsKey(deger) ? secenekler.Append(new(deger, deger)) : secenekler)
+                    {
+                        var oge = new ComboBoxItem { Content = ad, Tag = kod };
+                        c.Items.Add(oge);
+                        if (kod == deger) c.SelectedItem = oge;
+                    }
+                    okuyucular.Add((anahtar, () => (c.SelectedItem as ComboBoxItem)?.Tag as string ?? deger));
+                    satirlar.Add((etiket, c));
+                    return;
+                }
                 var kutu = new TextBox { Text = deger, Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
-                kutular.Add((anahtar, kutu));
+                okuyucular.Add((anahtar, () => kutu.Text.Trim()));
                 satirlar.Add((etiket, kutu));
             }
-            Ekle("firma_adi", (Kabuk.Sektor?.FirmaEtiketi ?? "Firma") + " adı", app.Ayar("firma_adi") ?? "");
+            Ekle(ofis, "firma_adi", (Kabuk.Sektor?.FirmaEtiketi ?? "Firma") + " adı", app.Ayar("firma_adi") ?? "");
+            Ekle(ofis, "firma_adres", "Adres", app.Ayar("firma_adres") ?? "");
+            Ekle(ofis, "firma_telefon", "Telefon", app.Ayar("firma_telefon") ?? "");
             foreach (var (ad, a) in app.Tanim.Ayarlar)
-                if (ad != "firma_adi") Ekle(ad, a.Etiket.Length > 0 ? a.Etiket : ad, Cevir.Metin(app.SektorAyar(ad, null)));
+                if (!ad.StartsWith("firma_", StringComparison.Ordinal))
+                    Ekle(program, ad, a.Etiket.Length > 0 ? a.Etiket : ad, Cevir.Metin(app.SektorAyar(ad, null)), a.Secenekler);
             var kaydet = Ui.Buton("Kaydet", "ana", "onay", () =>
             {
-                if (KayitIslemleri.Dene(app, () => { foreach (var (a, k) in kutular) app.AyarYaz(a, k.Text.Trim()); }))
+                if (KayitIslemleri.Dene(app, () => { foreach (var (a, oku) in okuyucular) app.AyarYaz(a, oku()); }))
                     app.Bildir("basari", "Ayarlar kaydedildi.");
             });
-            return Ui.Dikey(16, Cizim.BaslikSatiri("Ayarlar", null, new UIElement[] { kaydet }), Ui.Kart(Cizim.Izgara(satirlar)));
+            var p = Ui.Dikey(16, Cizim.BaslikSatiri("Ayarlar", null, new UIElement[] { kaydet }), Ui.Kart(Cizim.Izgara(ofis)));
+            if (program.Count > 0) p.Children.Add(Ui.Kart(Cizim.Izgara(program), "Program ayarları"));
+            return p;
         });
     }
 

@@ -17,9 +17,10 @@ public sealed record Imza(string Baslik, string? Ad, string? Not);
 public sealed class BelgeYazici
 {
     readonly StringBuilder govde = new();
-    readonly string baslik, firma;
+    readonly string baslik, firma, iletisim;
 
-    public BelgeYazici(string baslik, string firma) => (this.baslik, this.firma) = (baslik, firma);
+    /// <param name="iletisim">The office's address and phone, printed under its name when not empty.</param>
+    public BelgeYazici(string baslik, string firma, string iletisim) => (this.baslik, this.firma, this.iletisim) = (baslik, firma, iletisim);
 
     /// <summary>
     /// Renders document <paramref name="belge"/> for record <paramref name="id"/> of the document's table:
@@ -34,7 +35,8 @@ public sealed class BelgeYazici
                     ?? throw new Hata($"{t.Baslik} yazdırılamaz: kayıt bulunamadı (#{id}).");
         if (app.Davranis.BelgeKosullari.TryGetValue(belge, out var kosul) && !kosul(kayit, app))
             throw new Hata($"{t.Baslik} yazdırılamaz: kayıt bu belgenin koşulunu sağlamıyor.");
-        var b = new BelgeYazici(t.Baslik, app.Ayar("firma_adi") is { Length: > 0 } f ? f : app.Tanim.Ad);
+        var iletisim = string.Join(" · ", new[] { app.Ayar("firma_adres"), app.Ayar("firma_telefon") }.Where(x => !Cevir.Bos(x)));
+        var b = new BelgeYazici(t.Baslik, app.Ayar("firma_adi") is { Length: > 0 } f ? f : app.Tanim.Ad, iletisim);
         yaz(b, kayit, app);
         return b.Html;
     }
@@ -43,7 +45,8 @@ public sealed class BelgeYazici
     public string Html =>
         "<!DOCTYPE html>\n<html lang=\"tr\">\n<head>\n<meta charset=\"utf-8\">\n" +
         $"<title>{Kac(baslik)} · {Kac(firma)}</title>\n<style>\n{Stil}</style>\n</head>\n<body>\n" +
-        $"<header><div class=\"firma\">{Kac(firma)}</div><h1>{Kac(baslik)}</h1></header>\n{govde}</body>\n</html>\n";
+        $"<header><div class=\"firma\">{Kac(firma)}</div>" + (iletisim.Length > 0 ? $"<div class=\"iletisim\">{Kac(iletisim)}</div>" : "") +
+        $"<h1>{Kac(baslik)}</h1></header>\n{govde}</body>\n</html>\n";
 
     const string Stil = """
         @page { size: A4; margin: 15mm; }
@@ -51,6 +54,7 @@ public sealed class BelgeYazici
         body { font: 10pt/1.45 "Segoe UI", Arial, sans-serif; color: #222; max-width: 180mm; margin: 0 auto; }
         header { border-bottom: 2px solid #333; padding-bottom: 3mm; margin-bottom: 5mm; }
         .firma { font-size: 9pt; color: #555; letter-spacing: .04em; text-transform: uppercase; }
+        .iletisim { font-size: 8.5pt; color: #666; }
         h1 { font-size: 16pt; margin: 1mm 0 0; }
         .kutu { border: 1px solid #bbb; border-radius: 2mm; padding: 3mm 4mm; margin: 0 0 4mm; break-inside: avoid; }
         .kutu h2 { font-size: 11pt; margin: 0 0 2mm; }

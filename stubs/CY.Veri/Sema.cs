@@ -39,6 +39,8 @@ public sealed class VarlikTanim
 {
     public string Baslik { get; set; } = string.Empty;
     public string Tekil { get; set; } = string.Empty;
+    /// <summary>A definition table (experts, services, foods): the menu lists it under "Tanımlar".</summary>
+    public bool Tanim { get; set; }
     /// <summary>The field that names a record.</summary>
     public string? Gorunum { get; set; }
     public NumaraTanim? Numara { get; set; }
@@ -97,6 +99,8 @@ public sealed class AyarTanim
 {
     public string Etiket { get; set; } = string.Empty;
     public JsonElement? Varsayilan { get; set; }
+    /// <summary>The values the setting may take (code → label), if the schema lists them.</summary>
+    public Dictionary<string, string>? Secenekler { get; set; }
 }
 
 public sealed class SayfaTanim

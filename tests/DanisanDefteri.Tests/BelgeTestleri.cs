@@ -64,4 +64,16 @@ public sealed class BelgeTestleri
         Assert.Contains("Velisi / vasisi bulunduğum 18 yaşından küçük danışanın", html);
         Assert.Contains($"<div class=\"firma\">{H(o.App.Ayar("firma_adi")!)}</div>", html);
     }
+
+    [Fact]
+    public void OnamFormuBasligiOfisinAdresiniVeTelefonunuTasir()
+    {
+        using var o = new Ortam();
+        var onam = o.App.Listele("onam_kaydi", null, "id", 1).Single();
+        var html = BelgeYazici.Olustur(o.App, "onam-formu", onam.Id);
+
+        Assert.NotEmpty(o.App.Ayar("firma_adres")!);
+        Assert.Contains(H(o.App.Ayar("firma_adres")!), html);
+        Assert.Contains(H(o.App.Ayar("firma_telefon")!), html);
+    }
 }
