@@ -124,7 +124,7 @@ internal sealed record Girdi(string Ad, string Tip, FrameworkElement Kontrol, Fu
     }
 
     /// <summary>A ComboBox with an empty first entry; Tag holds the stored value.</summary>
-    static ComboBox Secim(IEnumerable<(object Deger, string Etiket)> secenekler, object? secili)
+    internal static ComboBox Secim(IEnumerable<(object Deger, string Etiket)> secenekler, object? secili)
     {
         var c = new ComboBox();
         c.Items.Add(new ComboBoxItem { Content = "—", Tag = null });

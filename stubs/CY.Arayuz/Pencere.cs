@@ -382,15 +382,11 @@ internal static class Ekranlar
             {
                 if (secenekler is { Count: > 0 })
                 {
-                    var c = new ComboBox { Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
-                    // A stored value outside the options keeps its own entry, so saving does not change it.
-                    foreach (var (kod, ad) in deger.Length > 0 && !secenekler.ContainsKey(deger) ? secenekler.Append(new(deger, deger)) : secenekler)
-                    {
-                        var oge = new ComboBoxItem { Content = ad, Tag = kod };
-                        c.Items.Add(oge);
-                        if (kod == deger) c.SelectedItem = oge;
-                    }
-                    okuyucular.Add((anahtar, () => (c.SelectedItem as ComboBoxItem)?.Tag as string ?? deger));
+                    // "—" stores an empty value, which reads back as the schema's default.
+                    var c = Girdi.Secim(secenekler.Select(x => ((object)x.Key, x.Value)), deger.Length > 0 ? deger : null);
+                    c.Width = 360;
+                    c.HorizontalAlignment = HorizontalAlignment.Left;
+                    okuyucular.Add((anahtar, () => (c.SelectedItem as ComboBoxItem)?.Tag as string ?? ""));
                     satirlar.Add((etiket, c));
                     return;
                 }
