@@ -102,7 +102,7 @@ public static partial class ClinicHelpers
             Danisan = d,
             Olcum = olcum,
             Anamnez = an,
-            Kilo = olcum != null ? Cevir.Double(olcum["kilo_kg"]) : (double?)null,
+            Kilo = olcum != null ? Cevir.Double(olcum["kilo_kg"]) : null,
             Boy = olcum != null && !Cevir.Bos(olcum["boy_cm"]) ? Cevir.Double(olcum["boy_cm"]) : SonBoy(app, danisanId),
             Yas = Yas(d["dogum_tarihi"]),
             Cinsiyet = d.MetinVeyaNull("cinsiyet") == "erkek" ? "erkek" : "kadin",

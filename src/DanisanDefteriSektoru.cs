@@ -43,15 +43,15 @@ public sealed class DanisanDefteriSektoru : ArayuzSektoru
         // ===== Danışan =====
         d.Sanal("danisan", "yas", (k, app) => ClinicHelpers.Yas(k["dogum_tarihi"]));
         d.Varsayilan("danisan", "sorumlu_uzman_id", DefaultUzmanId);
-        d.Sanal("danisan", "kalan_seans", (k, app) => ClinicHelpers.DanisanKalanSeans(app, (long)k.Id));
+        d.Sanal("danisan", "kalan_seans", (k, app) => ClinicHelpers.DanisanKalanSeans(app, k.Id));
         d.Sanal("danisan", "bakiye", (k, app) =>
         {
             // Without read permission on tahsilat the balance is returned as null, so the client
             // screen does not reveal payment totals to that role.
             if (!app.Kimlik.Izin("tahsilat", "oku")) return null;
-            return ClinicHelpers.DanisanBakiye(app, (long)k.Id);
+            return ClinicHelpers.DanisanBakiye(app, k.Id);
         });
-        d.Sanal("danisan", "risk", (k, app) => ClinicHelpers.DanisanRisk(app, (long)k.Id));
+        d.Sanal("danisan", "risk", (k, app) => ClinicHelpers.DanisanRisk(app, k.Id));
         d.KaydetOnce("danisan", (k, eski, app, _) => ClinicHelpers.DanisanOnce(k, eski, app));
         d.DetayEk("danisan", (k, app) => DdArayuz.DanisanDetay(k, app));
         d.ListeKosul("danisan", ClinicHelpers.KosulDanisan);
@@ -261,7 +261,7 @@ public sealed class DanisanDefteriSektoru : ArayuzSektoru
     {
         // This scenario opens the reminder view for tomorrow, one day after today.
         yield return new EkranSenaryosu("sayfa-takvim-masasi-hatirlatma", "s:takvim-masasi",
-            new { tarih = CY.Veri.Tr.TarihEkle(CY.Veri.Tr.Bugun(), 1, "day"), sekme = "hatirlatma", durum = "hepsi" });
+            new { tarih = Tr.TarihEkle(Tr.Bugun(), 1, "day"), sekme = "hatirlatma", durum = "hepsi" });
         var taslak = app.Listele("diyet_plani", new Kosul { ["durum"] = "taslak", ["sablon_mu"] = 0 },
             "id DESC", 1).FirstOrDefault();
         if (taslak != null)
@@ -289,7 +289,7 @@ public sealed class DanisanDefteriSektoru : ArayuzSektoru
         // until a payment exists.
         if (esmmAralik != null && !esmmAralik["bas"].Bos())
             yield return new EkranSenaryosu("sayfa-esmm-takip-donem", "s:esmm-takip",
-                new { bas = ClinicHelpers.Gun(esmmAralik.Metin("bas")), bit = CY.Veri.Tr.Bugun() });
+                new { bas = ClinicHelpers.Gun(esmmAralik.Metin("bas")), bit = Tr.Bugun() });
     }
 
     // ===== Kurallar =====

@@ -317,9 +317,9 @@ namespace DanisanDefteri
                 yigin.Children.Add(CubukGrafik(eski, "sayi", 140));
             }
 
-            System.Windows.UIElement icerik = Dikey(16, Bolum(olcek.Ad, yigin));
-            var yorum = DdArayuz.SifreliKart(app, "olcek_uygulama", k, "Uzman yorumu");
-            if (yorum != null) ((Panel)icerik).Children.Add(yorum);
+            var icerik = Dikey(16, Bolum(olcek.Ad, yigin));
+            var yorum = SifreliKart(app, "olcek_uygulama", k, "Uzman yorumu");
+            if (yorum != null) icerik.Children.Add(yorum);
             return icerik;
         }
 

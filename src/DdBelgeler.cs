@@ -24,8 +24,8 @@ public static class DdBelgeler
         // With no dated rows at all, one pass is made under "her_gun", so undated rows still print
         // once as a single daily table.
         if (gunler.Count == 0) gunler = new() { "her_gun" };
-        var uzman = !CY.Veri.Cevir.Bos(kayit["uzman_id"]) ? app.Bul("uzman", kayit.Tam("uzman_id")) : null;
-        var danisan = !CY.Veri.Cevir.Bos(kayit["danisan_id"]) ? app.Bul("danisan", kayit.Tam("danisan_id")) : null;
+        var uzman = !Cevir.Bos(kayit["uzman_id"]) ? app.Bul("uzman", kayit.Tam("uzman_id")) : null;
+        var danisan = !Cevir.Bos(kayit["danisan_id"]) ? app.Bul("danisan", kayit.Tam("danisan_id")) : null;
 
         b.IkiSutun(sol =>
         {
@@ -97,13 +97,13 @@ public static class DdBelgeler
         b.Not("Alternatifli öğünlerde seçeneklerden yalnızca birini tüketiniz. Liste kişiye özeldir; başkasıyla paylaşmayınız. Sağlık durumunuzda değişiklik olursa uzmanınıza bilgi veriniz."
             + (ClinicHelpers.OnayliPlan.Contains(kayit.Metin("durum")) ? string.Empty : " **ŞABLON / TASLAK — danışana verilmeden önce uzman onayı gereklidir.**"));
         // The expert's signature carries an approval stamp only when onay_tarihi is set.
-        b.Imzalar(new Imza("Danışan", danisan?.Metin("ad_soyad"), null), new Imza("Uzman", ClinicHelpers.UzmanAdi(uzman), !CY.Veri.Cevir.Bos(kayit["onay_tarihi"]) ? "Onay: " + CY.Veri.Tr.TarihSaatBicim(kayit["onay_tarihi"]) : null));
+        b.Imzalar(new Imza("Danışan", danisan?.Metin("ad_soyad"), null), new Imza("Uzman", ClinicHelpers.UzmanAdi(uzman), !Cevir.Bos(kayit["onay_tarihi"]) ? "Onay: " + Tr.TarihSaatBicim(kayit["onay_tarihi"]) : null));
     }
 
     /// <summary>
     /// Rounds to zero decimals for display; the underlying value is not changed.
     /// </summary>
-    internal static string FormatWholeNumber(object x) => Tr.SayiBicim(CY.Veri.Cevir.Ondalik(x), 0);
+    internal static string FormatWholeNumber(object x) => Tr.SayiBicim(Cevir.Ondalik(x), 0);
 
     /// <summary>Onam / aydınlatma belgesi.</summary>
     public static void OnamFormu(BelgeYazici b, Kayit kayit, Uygulama app)
@@ -115,7 +115,7 @@ public static class DdBelgeler
         var firma = app.Ayar("firma_adi") is { Length: > 0 } fa ? fa : app.Tanim.Ad;
         // The cancellation window in the service text comes from a sector setting and defaults to
         // 24 hours.
-        var iptalSaat = CY.Veri.Cevir.Tam(app.SektorAyar("iptal_suresi_saat", 24)).ToString(Inv);
+        var iptalSaat = Cevir.Tam(app.SektorAyar("iptal_suresi_saat", 24)).ToString(Inv);
         var metinler = new Dictionary<string, string>
         {
             ["kvkk_aydinlatma"] = firma + " olarak veri sorumlusu sıfatıyla; kimlik, iletişim, sağlık (ölçüm, beslenme ve psikolojik öykü, seans notları) ve finans verilerinizi danışmanlık hizmetinin planlanması, sunulması, randevu ve ödeme süreçlerinin yürütülmesi ile yasal yükümlülüklerin yerine getirilmesi amaçlarıyla, 6698 sayılı Kişisel Verilerin Korunması Kanunu'nun 5. ve 6. maddelerindeki hukuki sebeplere dayanarak işlemekteyiz. Verileriniz yurt içinde, ofis sistemlerinde saklanır; kanunen yetkili kurumlar dışında üçüncü kişilere aktarılmaz. Kanun'un 11. maddesi kapsamındaki haklarınız için yazılı olarak başvurabilirsiniz; başvurunuz en geç 30 gün içinde sonuçlandırılır.",

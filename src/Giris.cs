@@ -13,6 +13,6 @@ public static class Giris
     public static int Main(string[] args)
     {
         // The shell's exit code becomes the process exit code.
-        return CY.Arayuz.Baslat.Calistir(new DanisanDefteriSektoru(), args);
+        return Baslat.Calistir(new DanisanDefteriSektoru(), args);
     }
 }
