@@ -147,11 +147,11 @@ public static partial class ClinicHelpers
         var bmh = p.Ondalik("bmh_kcal");
         // Floor is 1500 kcal for men, 1200 for women. The check against BMR comes first and only
         // one warning is reported.
-        var kalorimatOrani = prm.Cinsiyet == "erkek" ? 1500 : 1200;
+        var altSinir = prm.Cinsiyet == "erkek" ? 1500 : 1200;
         if (hedef > 0 && bmh > 0 && hedef < bmh)
             uyari = $"Hedef kalori ({Tr.SayiBicim(hedef, 0)} kcal) bazal metabolizma hızının ({Tr.SayiBicim(bmh, 0)} kcal) altında.";
-        else if (hedef > 0 && hedef < kalorimatOrani)
-            uyari = $"Hedef kalori ({Tr.SayiBicim(hedef, 0)} kcal) {(prm.Cinsiyet == "erkek" ? "erkeklerde" : "kadınlarda")} önerilen alt sınırın ({kalorimatOrani.ToString(Inv)} kcal) altında.";
+        else if (hedef > 0 && hedef < altSinir)
+            uyari = $"Hedef kalori ({Tr.SayiBicim(hedef, 0)} kcal) {(prm.Cinsiyet == "erkek" ? "erkeklerde" : "kadınlarda")} önerilen alt sınırın ({altSinir.ToString(Inv)} kcal) altında.";
 
         if (prm.Alerjiler.Count > 0)
         {
@@ -213,16 +213,16 @@ public static partial class ClinicHelpers
         if (Cevir.Bos(p["versiyon"])) p["versiyon"] = 1;
         var durum = p.Metin("durum");
         var onaylanacak = OnayliPlan.Contains(durum);
-        var zatanOnayli = eski != null && OnayliPlan.Contains(eski.Metin("durum"));
+        var zatenOnayli = eski != null && OnayliPlan.Contains(eski.Metin("durum"));
         // An approved plan only changes through a new version. Its items and its return to draft
         // are locked.
-        if (zatanOnayli)
+        if (zatenOnayli)
         {
             if (kalemler != null && KalemImza(kalemler) != KalemImza(app.Kalemler("diyet_plani", eski!.Id)))
                 throw new Hata("Onaylanmış planın kalemleri değiştirilemez. Diyet hazırlama ekranından \"Yeni versiyon\" oluşturun.");
             if (durum == "taslak") throw new Hata("Onaylanmış plan taslağa döndürülemez; yeni versiyon oluşturun.");
         }
-        if (onaylanacak && !zatanOnayli)
+        if (onaylanacak && !zatenOnayli)
         {
             var son = kalemler ?? (eski != null ? app.Kalemler("diyet_plani", eski.Id) : new List<Kayit>());
             if (son.Count == 0) throw new Hata("Kalemi olmayan plan onaylanamaz.");

@@ -882,8 +882,8 @@ public static partial class ClinicHelpers
             (durum == "gec_iptal" && cezaIptal > 0) || (durum == "gelmedi" && cezaGelmeme > 0));
         // An appointment already counted against this same package is not checked again. This way,
         // editing it does not fail on a package that is now full or expired.
-        var ilkKezDestekliyor = eski != null && eski.Bool("paketten_dusuldu") && eski.Tam("paket_satis_id") == (paket?.Id ?? 0L);
-        if (dusecek && !ilkKezDestekliyor)
+        var zatenDusuldu = eski != null && eski.Bool("paketten_dusuldu") && eski.Tam("paket_satis_id") == (paket?.Id ?? 0L);
+        if (dusecek && !zatenDusuldu)
         {
             if (paket!.Metin("durum") == "iade") throw new Hata("İade edilmiş paketten seans düşülemez.");
             if (Gun(paket.Metin("gecerlilik_bitis")) is { Length: > 0 } gecerlilik && string.CompareOrdinal(Gun(r.Metin("baslangic")), gecerlilik) > 0)
@@ -934,8 +934,8 @@ public static partial class ClinicHelpers
     {
         // Both the new and the previous package are recomputed, so moving an appointment between
         // packages updates both.
-        foreach (var eskiPaket in new[] { r.Tam("paket_satis_id"), eski?.Tam("paket_satis_id") ?? 0L }.Where(x => x != 0).Distinct())
-            PaketYenile(app, eskiPaket);
+        foreach (var paketId in new[] { r.Tam("paket_satis_id"), eski?.Tam("paket_satis_id") ?? 0L }.Where(x => x != 0).Distinct())
+            PaketYenile(app, paketId);
         if (eski == null && (r.MetinVeyaNull("tekrar") ?? "yok") != "yok" && r.Tam("tekrar_adet") > 1)
             SeriUret(app, r);
     }
@@ -999,10 +999,10 @@ public static partial class ClinicHelpers
         if (Cevir.Bos(k["uzman_id"])) k["uzman_id"] = Cevir.Bos(paket?["uzman_id"]) ? danisan?["sorumlu_uzman_id"] : paket?["uzman_id"];
         if (Cevir.Bos(k["fatura_tipi"])) k["fatura_tipi"] = danisan?.MetinVeyaNull("fatura_tipi") ?? "bireysel";
         if (Cevir.NullVeyaBos(k["kdv_orani"])) k["kdv_orani"] = app.SektorAyarOndalik("kdv_orani", 20m);
-        var stopajLi = k.Metin("fatura_tipi") == "kurumsal_stopajli";
-        if (stopajLi && Cevir.NullVeyaBos(k["stopaj_orani"])) k["stopaj_orani"] = app.SektorAyarOndalik("stopaj_orani", 20m);
+        var stopajli = k.Metin("fatura_tipi") == "kurumsal_stopajli";
+        if (stopajli && Cevir.NullVeyaBos(k["stopaj_orani"])) k["stopaj_orani"] = app.SektorAyarOndalik("stopaj_orani", 20m);
         // Withholding is forced to 0 for any invoice type other than corporate withholding.
-        if (!stopajLi) k["stopaj_orani"] = 0;
+        if (!stopajli) k["stopaj_orani"] = 0;
         var (brut, kdv, stopaj, net) = TahsilatAyristir(k.Ondalik("tutar"), k.Metin("fatura_tipi"), k.Ondalik("kdv_orani"), k.Ondalik("stopaj_orani"));
         k["brut_ucret"] = brut; k["kdv_tutari"] = kdv; k["stopaj_tutari"] = stopaj; k["net_tahsil"] = net;
         if (k.Metin("makbuz_durumu") == "kesildi")
@@ -1016,7 +1016,7 @@ public static partial class ClinicHelpers
 
     public static void TahsilatSonra(Kayit k, Kayit? eski, Uygulama app)
     {
-        foreach (var eskiPaket in new[] { k.Tam("paket_satis_id"), eski?.Tam("paket_satis_id") ?? 0L }.Where(x => x != 0).Distinct())
-            PaketYenile(app, eskiPaket);
+        foreach (var paketId in new[] { k.Tam("paket_satis_id"), eski?.Tam("paket_satis_id") ?? 0L }.Where(x => x != 0).Distinct())
+            PaketYenile(app, paketId);
     }
 }
