@@ -396,9 +396,9 @@ namespace DanisanDefteri
                 (ClinicHelpers.Olcekler.TryGetValue(r.Metin("olcek_kodu"), out var o) ? o.Ad : r.Metin("olcek_kodu")),
                 r.Metin("toplam_puan") + " · " + r.Metin("siddet_duzeyi"),
             }).ToList();
-            var uyarı = Uyari("Risk maddesi işaretlenen uygulamalar (son 30 gün). Danışanla güvenlik planını gözden geçirin.", "hata");
-            uyarı.Margin = new System.Windows.Thickness(12, 0, 12, 0);
-            return Dikey(10, uyarı, Tablo(new TabloSutunu[] { new TabloSutunu("Tarih", false, "Auto", 0, false), "Danışan", "Ölçek",
+            var uyari = Uyari("Risk maddesi işaretlenen uygulamalar (son 30 gün). Danışanla güvenlik planını gözden geçirin.", "hata");
+            uyari.Margin = new System.Windows.Thickness(12, 0, 12, 0);
+            return Dikey(10, uyari, Tablo(new TabloSutunu[] { new TabloSutunu("Tarih", false, "Auto", 0, false), "Danışan", "Ölçek",
                     new TabloSutunu("Puan", false, "Auto", 0, false) }, satirlar,
                 onAcilis: i => Gezgin.Ac("olcek_uygulama", liste[i].Id)));
         }
@@ -419,12 +419,12 @@ namespace DanisanDefteri
             {
                 // A note with no readable date is treated as written now, so it shows the full 72
                 // hours instead of failing.
-                var kalan = Cevir.Tarih(n["tarih"]) ?? Saat.Simdi;
+                var tarih = Cevir.Tarih(n["tarih"]) ?? Saat.Simdi;
                 // Notes listed here are older than 48 hours and lock at 72, so the remaining time
                 // is 72 hours after the note date minus now, floored to whole hours. Example: a
                 // note dated 50 hours ago shows 22. A value that is already past is clamped to 0
                 // rather than shown as negative.
-                var saat = Math.Max(0, (int)Math.Floor((kalan.AddHours(72) - Saat.Simdi).TotalHours));
+                var saat = Math.Max(0, (int)Math.Floor((tarih.AddHours(72) - Saat.Simdi).TotalHours));
                 return new object[]
                 {
                     Baglanti(n.Metin("no"), () => Gezgin.Ac("seans_notu", n.Id)),

@@ -62,10 +62,10 @@ public static class DdBelgeler
                 foreach (var k in kalemler)
                 {
                     if (k.Metin("ogun") != ad) continue;
-                    var kartG = k.MetinVeyaNull("gun") ?? "her_gun";
+                    var kalemGunu = k.MetinVeyaNull("gun") ?? "her_gun";
                     // A row keeps its meal only on its own day, while an undated row passes for
                     // every day, so it repeats in each day's table.
-                    if (kartG != "her_gun" && k.Metin("gun") != gun) continue;
+                    if (kalemGunu != "her_gun" && k.Metin("gun") != gun) continue;
                     var yemek = yemekCache.TryGetValue(k.Tam("besin_id"), out var y) ? y : (yemekCache[k.Tam("besin_id")] = app.Bul("besin", k.Tam("besin_id")));
                     // A row without an alternative counts as option "A", so it joins any explicit
                     // "a" rows rather than forming a separate option.
