@@ -483,8 +483,8 @@ public static class DdDemo
         }
 
         // --- Paket satışları ---
-        Dictionary<string, long> satışlar = new();
-        (string dk, string k, long uz, int tkh, int ind)[] pkSatis =
+        Dictionary<string, long> satislar = new();
+        (string kv, string hizmet, long uzman, int satisGunu, int indirim)[] pkSatis =
         [
             ("ayse", "dyt_p8", dUzman, -70, 500),
             ("burak", "dyt_p4", dUzman, -55, 0),
@@ -494,12 +494,12 @@ public static class DdDemo
             ("emre", "psk_p6", pUzman, -40, 0),
             ("nazli", "psk_p6", pUzman, -27, 1000),
         ];
-        foreach (var (dk, k, uz, tkh, ind) in pkSatis)
+        foreach (var (kv, hizmet, uzman, satisGunu, indirim) in pkSatis)
         {
-            satışlar[dk] = Kaydet(st.app, "paket_satis", new Kayit
+            satislar[kv] = Kaydet(st.app, "paket_satis", new Kayit
             {
-                ["danisan_id"] = st.ClientIds[dk], ["hizmet_id"] = hizmetler[k], ["uzman_id"] = uz,
-                ["satis_tarihi"] = Gun(tkh), ["indirim_tutari"] = ind, ["not"] = ind != 0 ? "Peşin ödeme indirimi" : null,
+                ["danisan_id"] = st.ClientIds[kv], ["hizmet_id"] = hizmetler[hizmet], ["uzman_id"] = uzman,
+                ["satis_tarihi"] = Gun(satisGunu), ["indirim_tutari"] = indirim, ["not"] = indirim != 0 ? "Peşin ödeme indirimi" : null,
             });
         }
 
@@ -542,8 +542,8 @@ public static class DdDemo
                 // The first appointment always uses the initial-visit service. Later ones use the
                 // package when there is one and leave the service empty; otherwise they use the
                 // check-up service.
-                long? paketId = sira > 0 && paket is not null ? satışlar[paket] : null;
-                Kayit h2 = new()
+                long? paketId = sira > 0 && paket is not null ? satislar[paket] : null;
+                Kayit kayit = new()
                 {
                     ["danisan_id"] = st.ClientIds[kv], ["uzman_id"] = uzman,
                     ["hizmet_id"] = sira == 0 ? hizmetler[ilkHizmet] : paketId is not null ? null : hizmetler[kontrolHizmet],
@@ -552,22 +552,22 @@ public static class DdDemo
                 };
                 // The meeting link uses a fixed hash of the client key. Each client keeps the same
                 // room, which matches the link on Zehra's extra recurring appointment.
-                if (yer == "online") h2["gorusme_linki"] = "https://meet.jit.si/denge-" + Md5(kv + "oda")[..10];
+                if (yer == "online") kayit["gorusme_linki"] = "https://meet.jit.si/denge-" + Md5(kv + "oda")[..10];
                 // Both cancellation kinds are stored as "iptal". Only the cancellation time tells
                 // them apart: 3 hours before for a late cancellation, 3 days before otherwise.
                 if (durum is "iptal" or "gec_iptal")
                 {
-                    h2["durum"] = "iptal";
-                    h2["iptal_zamani"] = ClinicHelpers.Zaman(durum == "gec_iptal" ? bs.AddHours(-3) : bs.AddDays(-3));
-                    h2["iptal_nedeni"] = durum == "gec_iptal" ? "Son dakika iş toplantısı" : "Şehir dışı seyahat";
+                    kayit["durum"] = "iptal";
+                    kayit["iptal_zamani"] = ClinicHelpers.Zaman(durum == "gec_iptal" ? bs.AddHours(-3) : bs.AddDays(-3));
+                    kayit["iptal_nedeni"] = durum == "gec_iptal" ? "Son dakika iş toplantısı" : "Şehir dışı seyahat";
                 }
-                long? randevu = RandevuKaydet(ref st, h2, hizmetler[kontrolHizmet]);
+                long? randevu = RandevuKaydet(ref st, kayit, hizmetler[kontrolHizmet]);
                 // The record is re-read after saving, so the collected sessions carry the fields
                 // the save derived, such as the accrued amount used for payments.
                 if (randevu is not null && gecmis)
                 {
-                    Kayit? r3 = st.app.Bul("randevu", randevu.Value);
-                    if (r3 is not null) gecmisSeans.Add((r3, kv));
+                    Kayit? okunan = st.app.Bul("randevu", randevu.Value);
+                    if (okunan is not null) gecmisSeans.Add((okunan, kv));
                 }
                 sira++;
                 dt = dt.AddDays(aralik);
@@ -588,7 +588,7 @@ public static class DdDemo
         }, null);
         RandevuKaydet(ref st, new Kayit
         {
-            ["danisan_id"] = st.ClientIds["nazli"], ["uzman_id"] = pUzman, ["paket_satis_id"] = satışlar["nazli"],
+            ["danisan_id"] = st.ClientIds["nazli"], ["uzman_id"] = pUzman, ["paket_satis_id"] = satislar["nazli"],
             ["baslangic"] = Zaman(0, "17:30"),
             ["yer"] = "ofis", ["oda"] = "oda_2", ["durum"] = "planlandi",
         }, hizmetler["psk_seans"]);
@@ -631,15 +631,15 @@ public static class DdDemo
         // means payments in the last four days stay pending. Emre's second payment at -2 is one of
         // these.
         st.kesimSiniri = Gun(-4);
-        TahsilatKaydet(ref st, "ayse", dUzman, Gun(-70), 3000M, satışlar["ayse"], null, "nakit");
-        TahsilatKaydet(ref st, "ayse", dUzman, Gun(-40), 2500M, satışlar["ayse"], null, "havale_eft");
-        TahsilatKaydet(ref st, "burak", dUzman, Gun(-55), 3200M, satışlar["burak"], null, "kredi_karti");
-        TahsilatKaydet(ref st, "selin", dUzman, Gun(-20), 1600M, satışlar["selin"], null, "kredi_karti");
-        TahsilatKaydet(ref st, "hulya", yUzman, Gun(-60), 6000M, satışlar["hulya"], null, "havale_eft");
-        TahsilatKaydet(ref st, "can", yUzman, Gun(-75), 3000M, satışlar["can"], null, "nakit");
-        TahsilatKaydet(ref st, "emre", pUzman, Gun(-40), 7000M, satışlar["emre"], null, "kredi_karti");
-        TahsilatKaydet(ref st, "emre", pUzman, Gun(-2), 6500M, satışlar["emre"], null, "kredi_karti");
-        TahsilatKaydet(ref st, "nazli", pUzman, Gun(-27), 12500M, satışlar["nazli"], null, "havale_eft");
+        TahsilatKaydet(ref st, "ayse", dUzman, Gun(-70), 3000M, satislar["ayse"], null, "nakit");
+        TahsilatKaydet(ref st, "ayse", dUzman, Gun(-40), 2500M, satislar["ayse"], null, "havale_eft");
+        TahsilatKaydet(ref st, "burak", dUzman, Gun(-55), 3200M, satislar["burak"], null, "kredi_karti");
+        TahsilatKaydet(ref st, "selin", dUzman, Gun(-20), 1600M, satislar["selin"], null, "kredi_karti");
+        TahsilatKaydet(ref st, "hulya", yUzman, Gun(-60), 6000M, satislar["hulya"], null, "havale_eft");
+        TahsilatKaydet(ref st, "can", yUzman, Gun(-75), 3000M, satislar["can"], null, "nakit");
+        TahsilatKaydet(ref st, "emre", pUzman, Gun(-40), 7000M, satislar["emre"], null, "kredi_karti");
+        TahsilatKaydet(ref st, "emre", pUzman, Gun(-2), 6500M, satislar["emre"], null, "kredi_karti");
+        TahsilatKaydet(ref st, "nazli", pUzman, Gun(-27), 12500M, satislar["nazli"], null, "havale_eft");
 
         // Paketsiz geçmiş seansların tahsilatları
         foreach ((Kayit rndv, string kv) in gecmisSeans)
@@ -782,7 +782,7 @@ public static class DdDemo
             if (notSayisi[kv] > 3) continue;   // danışan başına en fazla 3 seans notu
             DateTime bs = Cevir.Tarih(rndv["baslangic"]) ?? Saat.Simdi;
             DateTime dt = bs.AddMinutes(50);
-            Kayit h2 = new()
+            Kayit kayit = new()
             {
                 ["danisan_id"] = st.ClientIds[kv], ["randevu_id"] = rndv.Id, ["uzman_id"] = pUzman, ["yazar_id"] = pKullanici,
                 // Not, seans başlangıcından 50 dakika sonra yazılmış sayılır
@@ -794,17 +794,17 @@ public static class DdDemo
             };
             if (dizi[0] == "soap")
             {
-                h2["subjektif"] = dizi[1];
-                h2["objektif"] = dizi[2];
-                h2["degerlendirme"] = dizi[3];
-                h2["plan"] = dizi[4];
+                kayit["subjektif"] = dizi[1];
+                kayit["objektif"] = dizi[2];
+                kayit["degerlendirme"] = dizi[3];
+                kayit["plan"] = dizi[4];
             }
             else
             {
-                h2["icerik"] = dizi[1];
+                kayit["icerik"] = dizi[1];
             }
-            if (kv.Equals("emre") && notSayisi[kv] == 1) h2["ek_not"] = "Danışan e-postayla uyku günlüğünü iletti; değerlendirme bir sonraki seansta.";
-            Kaydet(st.app, "seans_notu", h2);
+            if (kv.Equals("emre") && notSayisi[kv] == 1) kayit["ek_not"] = "Danışan e-postayla uyku günlüğünü iletti; değerlendirme bir sonraki seansta.";
+            Kaydet(st.app, "seans_notu", kayit);
         }
         // Ek görüşme
         Kaydet(st.app, "seans_notu", new Kayit
@@ -823,23 +823,23 @@ public static class DdDemo
         });
 
         // Diyetisyen seans notları
-        (string dk, long uz, long? ak, int gun, string icr)[] snb =
+        (string kv, long uzman, long? yazar, int gun, string icerik)[] diyetNotlari =
         [
             ("ayse", dUzman, dKullanici, -14, "Akşam atıştırması azaldı; haftalık 0,5 kg kayıp hedefte. Su tüketimi artırıldı."),
             ("hulya", yUzman, yonetici, -7, "Açlık kan şekeri ölçümleri 120-140 aralığında; ekmek değişimi korunacak. Yürüyüş düzenli."),
             ("can", yUzman, yonetici, -13, "Antrenman sonrası protein ara öğünü eklendi; kas kütlesi artışı sürüyor."),
         ];
-        foreach (var nb in snb)
+        foreach (var nb in diyetNotlari)
         {
             Kaydet(st.app, "seans_notu", new Kayit
             {
-                ["danisan_id"] = st.ClientIds[nb.dk], ["uzman_id"] = nb.uz, ["yazar_id"] = nb.ak, ["tarih"] = Zaman(nb.gun, "11:00"),
-                ["format"] = "diyet_kontrol", ["icerik"] = nb.icr, ["kilitli"] = 1,
+                ["danisan_id"] = st.ClientIds[nb.kv], ["uzman_id"] = nb.uzman, ["yazar_id"] = nb.yazar, ["tarih"] = Zaman(nb.gun, "11:00"),
+                ["format"] = "diyet_kontrol", ["icerik"] = nb.icerik, ["kilitli"] = 1,
             });
         }
 
         // --- Ölçekler ---
-        (string dk, string olcek, int gn, string cevap)[] skl = [
+        (string kv, string olcek, int gun, string cevap)[] olcekler = [
             ("emre", "phq9", -42, "2,2,3,2,1,2,2,1,0"),
             ("emre", "gad7", -42, "2,2,2,2,1,2,1"),
             ("emre", "phq9", -14, "1,1,2,2,1,1,2,1,0"),
@@ -852,13 +852,13 @@ public static class DdDemo
             ("nazli", "phq9", -7, "2,3,2,3,2,2,2,2,1"),
             ("selin", "phq9", -20, "1,1,1,0,2,1,0,0,0"),
         ];
-        foreach (var (dk, blt, gn, cev) in skl)
+        foreach (var (kv, olcek, gun, cevap) in olcekler)
         {
             Kaydet(st.app, "olcek_uygulama", new Kayit
             {
-                ["danisan_id"] = st.ClientIds[dk], ["uzman_id"] = pUzman, ["yazar_id"] = pKullanici,
-                ["olcek_kodu"] = blt, ["tarih"] = Zaman(gn, "11:45"), ["dolduran"] = "uzman_ekran",
-                ["cevaplar"] = cev, ["uzman_yorumu"] = dk.Equals("nazli") ? "9. madde işaretli; güvenlik planı yapıldı, psikiyatri yönlendirmesi önerildi." : "Seans içinde birlikte değerlendirildi.",
+                ["danisan_id"] = st.ClientIds[kv], ["uzman_id"] = pUzman, ["yazar_id"] = pKullanici,
+                ["olcek_kodu"] = olcek, ["tarih"] = Zaman(gun, "11:45"), ["dolduran"] = "uzman_ekran",
+                ["cevaplar"] = cevap, ["uzman_yorumu"] = kv.Equals("nazli") ? "9. madde işaretli; güvenlik planı yapıldı, psikiyatri yönlendirmesi önerildi." : "Seans içinde birlikte değerlendirildi.",
             });
         }
 
