@@ -104,11 +104,11 @@ namespace DanisanDefteri
                     Ui.Istatistik("Yağ", FormatNumber(plan["ort_yag_g"]) + " / " + FormatNumber(plan["hedef_yag_g"]) + " g", "damla", syk, DeviationText(sy), null),
                 }, 5, 16, 170));
 
-            var (uyari, alerjiAlanlar) = ClinicHelpers.DiyetUyarilari(app, plan, kalemler);
+            var (uyari, alerjenler) = ClinicHelpers.DiyetUyarilari(app, plan, kalemler);
             if (uyari is not null)
                 ozet.Children.Add(Ui.Uyari(uyari + " Onay için gerekçe yazılması gerekir.", "hata"));
-            if (alerjiAlanlar.Count > 0) ozet.Children.Add(Ui.Uyari(
-                "Danışanın alerji / intoleransına uyan besinler: " + string.Join(", ", alerjiAlanlar) + ". Satırlar kırmızı işaretlidir.", "hata"));
+            if (alerjenler.Count > 0) ozet.Children.Add(Ui.Uyari(
+                "Danışanın alerji / intoleransına uyan besinler: " + string.Join(", ", alerjenler) + ". Satırlar kırmızı işaretlidir.", "hata"));
             if (kalemler.Count == 0)
                 ozet.Children.Add(Ui.Uyari("Planda henüz öğün satırı yok. \"Satırları düzenle\" ile besin ekleyin; kalori satırda canlı hesaplanır.", "bilgi"));
 
@@ -122,7 +122,7 @@ namespace DanisanDefteri
                 // When a meal has any non-A alternative, every row of that meal shows its letter,
                 // including A, so the options can be told apart; a meal with only A rows shows no
                 // letter.
-                bool atNum = kalemler.Any(x => x.Metin("ogun") == o.Kod && GetAlternativeKey(x) != "a");
+                bool harfGoster = kalemler.Any(x => x.Metin("ogun") == o.Kod && GetAlternativeKey(x) != "a");
                 foreach (var g in sutunlar)
                 {
                     var panel = new StackPanel();
@@ -132,7 +132,7 @@ namespace DanisanDefteri
                         string alt = GetAlternativeKey(k).ToUpperInvariant();
                         var ust = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5, Margin = new Thickness(0, 1, 0, 3) };
                         ust.SetResourceReference(TextBlock.ForegroundProperty, k.Bool("alerji") ? "DangerBrush" : "TextBrush");
-                        if (alt != "A" || atNum)
+                        if (alt != "A" || harfGoster)
                             ust.Inlines.Add(new Run(alt + " ") { FontWeight = FontWeights.Bold });
                         ust.Inlines.Add(new Run((besin?.Metin("ad") ?? "Besin") + " — " + ClinicHelpers.OlcuMetni(k.Ondalik("miktar"), k.Metin("olcu_adi").Length > 0 ? k.Metin("olcu_adi") : besin?.Metin("olcu_adi"))));
                         var alt2 = new Run(" (" + Tr.SayiKisa(k["gram"], 4) + " g · " + k.Tam("kcal").ToString(Inv) + " kcal)" + (k.Bool("alerji") ? " · alerjen" : ""));
@@ -188,7 +188,7 @@ namespace DanisanDefteri
                     eylem.Children.Add(gerekceli = new CheckBox { Content = new TextBlock { Text = "Düşük kalori için gerekçeli onay veriyorum", TextWrapping = TextWrapping.Wrap } });
                     eylem.Children.Add(gerekce = Ui.Metin("Gerekçe (zorunlu)", null, "ör. hekim kontrolünde kısa süreli düşük enerji planı", false, null));
                 }
-                if (alerjiAlanlar.Count > 0)
+                if (alerjenler.Count > 0)
                 {
                     eylem.Children.Add(alerjiOnay = new CheckBox { Content = new TextBlock { Text = "Alerji uyarısını gördüm, besinler kontrol edildi", TextWrapping = TextWrapping.Wrap } });
                 }
@@ -287,8 +287,8 @@ namespace DanisanDefteri
         private static object HesapVeYeniPlan(Uygulama app, SayfaBaglami b)
         {
             const int minimum = 600, maksimum = 6000;
-            string danisnan = ClinicHelpers.Metin(b.Al("danisan"));
-            long secili = Cevir.SayisalMi(danisnan) ? Cevir.Tam(danisnan) : 0L;
+            string danisandan = ClinicHelpers.Metin(b.Al("danisan"));
+            long secili = Cevir.SayisalMi(danisandan) ? Cevir.Tam(danisandan) : 0L;
             // A client id the user has no access to is reset to zero, which falls back to the
             // template list instead of showing that client's data.
             if (secili != 0 && !app.Motor.ErisimVar("danisan", secili)) secili = 0;
@@ -375,8 +375,8 @@ namespace DanisanDefteri
             foreach (var (kod, formulAd) in Formuller)
             {
                 double? deger = ClinicHelpers.Bmh(kod, p);
-                // The Mifflin result is the primary BMR; line 339 falls back to the device value
-                // only when Mifflin gives nothing positive.
+                // The Mifflin result is the primary BMR; the line after this loop falls back to the
+                // device value only when Mifflin gives nothing positive.
                 if (kod == "mifflin") bmh = deger;
                 formuller.Add(new object[]
                 {
@@ -391,7 +391,7 @@ namespace DanisanDefteri
             // under it are marked red.
             int altSinir = p.Cinsiyet == "erkek" ? 1500 : 1200;
             var hedefTablo = new List<object[]>();
-            int? ss = null;
+            int? onerilen = null;
             // Weekly weight changes in kg, from losing 1 kg to gaining 0.5 kg. The loop stops at
             // once when no positive BMR exists, leaving the table empty and showing the warning
             // below.
@@ -401,7 +401,7 @@ namespace DanisanDefteri
                 int hedef = ClinicHelpers.HedefKcal(bmh.Value * pal, fark);
                 // The -0.5 kg row fills the target calorie box by default, matching the default
                 // weekly goal in the form.
-                if (fark == -0.5) ss = hedef;
+                if (fark == -0.5) onerilen = hedef;
                 var notlar = new WrapPanel();
                 void Rozet(string yazi, string renk) { var rz = Ui.Rozet(yazi, renk); rz.Margin = new Thickness(0, 0, 6, 2); notlar.Children.Add(rz); }
                 if (hedef < bmh) Rozet("BMH altında", "kirmizi");
@@ -414,7 +414,7 @@ namespace DanisanDefteri
             }
             // During pregnancy or breastfeeding the suggested target is maintenance instead of
             // -0.5 kg, matching the form's default weekly goal of 0.
-            if (p.Gebelik != "yok" && bmh is > 0) ss = ClinicHelpers.HedefKcal(bmh.Value * pal, 0);
+            if (p.Gebelik != "yok" && bmh is > 0) onerilen = ClinicHelpers.HedefKcal(bmh.Value * pal, 0);
 
             var hesapGovde = Ui.Dikey(12,
                 Ui.Tablo(new[] { new TabloSutunu("Formül"), new TabloSutunu("BMH", Sagdan: true), new TabloSutunu("TDEE (× PAL)", Sagdan: true) },
@@ -423,13 +423,13 @@ namespace DanisanDefteri
                 ? Ui.Tablo(new[] { new TabloSutunu("Haftalık hedef"), new TabloSutunu("Günlük fark", Sagdan: true), new TabloSutunu("Hedef kalori", Sagdan: true), new TabloSutunu("", Genis: "*") },
                     hedefTablo)
                 : Ui.Uyari("Kilo, boy ve doğum tarihi olmadan BMH hesaplanamaz.", "uyari"));
-            var ilace = Ui.Buton("Ölçüm ekle", "hayalet", "ekle", () =>
+            var olcumEkle = Ui.Buton("Ölçüm ekle", "hayalet", "ekle", () =>
             {
                 if (Gezgin.YeniKayit("olcum", new { danisan_id = secili }) is not null) b.Yenile();
             });
             icerik.Children.Add(Ui.Izgara(new UIElement[]
             {
-                Ui.Kart(Ui.TanimListesi(ozetSatir.Select(x => new System.Collections.Generic.KeyValuePair<string, object>(x.Item1, x.Item2)), 1), danisan.Metin("ad_soyad").Length > 0 ? danisan.Metin("ad_soyad") : "Danışan", ilace),
+                Ui.Kart(Ui.TanimListesi(ozetSatir.Select(x => new System.Collections.Generic.KeyValuePair<string, object>(x.Item1, x.Item2)), 1), danisan.Metin("ad_soyad").Length > 0 ? danisan.Metin("ad_soyad") : "Danışan", olcumEkle),
                 Ui.Kart(hesapGovde, "Enerji hesabı"),
             }, 2, 16, 420));
 
@@ -445,7 +445,7 @@ namespace DanisanDefteri
             }, p.Gebelik != "yok" ? "0" : "-0.5");
             // The target box accepts values from 600 to 6000 kcal and starts from the suggested
             // target, which may be empty when no BMR exists.
-            var hedefKcal = Ui.Sayi("Hedef kalori (kcal)", ss, 0, "kcal", false, null, null, minimum, maksimum);
+            var hedefKcal = Ui.Sayi("Hedef kalori (kcal)", onerilen, 0, "kcal", false, null, null, minimum, maksimum);
             var basla = Ui.Buton("Taslak plan oluştur", "ana", "ekle", () =>
             {
                 long sablonId = Cevir.SayisalMi(sablonSecim.SeciliDeger) ? Cevir.Tam(sablonSecim.SeciliDeger) : 0L;

@@ -51,7 +51,7 @@ public static class EsmmTakipSayfasi
             .ToDictionary(u => u.Id, u => ClinicHelpers.UzmanAdi(u));
 
         // ParseExact cannot fail here because bas and bit come from TarihCoz or the month helpers,
-        // which the comparison on line 32 already treats as yyyy-MM-dd.
+        // which the comparison above already treats as yyyy-MM-dd.
         DateTime basGir = DateTime.ParseExact(bas, "yyyy-MM-dd", Inv), bitGir = DateTime.ParseExact(bit, "yyyy-MM-dd", Inv);
         var basGirdi = Ui.Tarih(null, basGir);
         basGirdi.Width = 150;
@@ -103,21 +103,21 @@ public static class EsmmTakipSayfasi
         {
             // Refunds are subtracted from every total, e.g. a 1000 payment plus a 400 refund gives
             // 600 collected, yet both rows still add 1 to the row count.
-            decimal isa = t.Bool("iade_mi") ? -1 : 1;
+            decimal isaret = t.Bool("iade_mi") ? -1 : 1;
             long uid = t.Tam("uzman_id");
             if (!uzmanOzet.TryGetValue(uid, out var u)) uzmanOzet[uid] = u = new decimal[6];
-            u[0] += isa * t.Ondalik("brut_ucret");
-            u[1] += isa * t.Ondalik("kdv_tutari");
-            u[2] += isa * t.Ondalik("stopaj_tutari");
-            u[3] += isa * t.Ondalik("tutar");
+            u[0] += isaret * t.Ondalik("brut_ucret");
+            u[1] += isaret * t.Ondalik("kdv_tutari");
+            u[2] += isaret * t.Ondalik("stopaj_tutari");
+            u[3] += isaret * t.Ondalik("tutar");
             u[5] += 1;
             // The pending count is not signed, so a refund row still waiting for a receipt raises
             // it by one.
             if (t.Metin("makbuz_durumu") == "kesilecek") { u[4] += 1; kesilecek++; }
-            toplamBrut += isa * t.Ondalik("brut_ucret");
-            toplamKdv += isa * t.Ondalik("kdv_tutari");
-            toplamStopaj += isa * t.Ondalik("stopaj_tutari");
-            toplamTutar += isa * t.Ondalik("tutar");
+            toplamBrut += isaret * t.Ondalik("brut_ucret");
+            toplamKdv += isaret * t.Ondalik("kdv_tutari");
+            toplamStopaj += isaret * t.Ondalik("stopaj_tutari");
+            toplamTutar += isaret * t.Ondalik("tutar");
         }
 
         var donem = Ui.Yazi("Dönem", false, 13, true, false);
@@ -129,9 +129,9 @@ public static class EsmmTakipSayfasi
             if (oge is FrameworkElement fe) fe.Margin = new Thickness(0, 4, 10, 4);
             filtrePaneli.Children.Add(oge);
         }
-        var kokInce = Ui.Dikey(16, Ui.Kart(filtrePaneli));
+        var icerik = Ui.Dikey(16, Ui.Kart(filtrePaneli));
 
-        kokInce.Children.Add(Ui.DengeliIzgara([
+        icerik.Children.Add(Ui.DengeliIzgara([
             Ui.Istatistik("Tahsil edilen", Tr.ParaBicim(toplamTutar), "para", "yesil", $"{Tr.TarihBicim(bas)} – {Tr.TarihBicim(bit)}"),
             Ui.Istatistik("Brüt ücret", Tr.ParaBicim(toplamBrut), "hesap", "mavi"),
             Ui.Istatistik("KDV / stopaj", Tr.ParaBicim(toplamKdv), "yuzde", "mor", $"Stopaj: {Tr.ParaBicim(toplamStopaj)}"),
@@ -148,7 +148,7 @@ public static class EsmmTakipSayfasi
             Tr.ParaBicim(kv.Value[3]),
             Sag(Ui.Rozet(((long)kv.Value[4]).ToString(Inv), kv.Value[4] > 0 ? "kirmizi" : "yesil", true)),
         ]).ToList();
-        kokInce.Children.Add(Ui.Kart(Ui.Tablo([
+        icerik.Children.Add(Ui.Kart(Ui.Tablo([
             new TabloSutunu("Uzman", false, "2*"), new TabloSutunu("Adet", true), new TabloSutunu("Brüt", true), new TabloSutunu("KDV", true),
             new TabloSutunu("Stopaj", true), new TabloSutunu("Tahsil", true), new TabloSutunu("Kesilecek", true)],
             ozet, null, null, "Bu dönemde tahsilat yok.", true, null, true),
@@ -201,15 +201,15 @@ public static class EsmmTakipSayfasi
                 cell, durumCell]);
         }
 
-        kokInce.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo([
+        icerik.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo([
             new TabloSutunu("No"), new TabloSutunu("Tarih"), new TabloSutunu("Danışan / kurum", false, "1.6*", 150), new TabloSutunu("Uzman", false, "1.2*", 120),
             new TabloSutunu("Tip"), new TabloSutunu("Brüt", true), new TabloSutunu("KDV", true), new TabloSutunu("Stopaj", true),
             new TabloSutunu("Tahsil", true), new TabloSutunu("e-SMM"), new TabloSutunu(string.Empty)],
             satirlar, null, null, "Seçilen ölçütlere uyan tahsilat yok.", true, null, false), 1240), "Tahsilatlar"));
-        kokInce.Children.Add(Ui.Ipucu("e-Serbest meslek makbuzu GİB e-SMM portalında ya da özel entegratörünüzde düzenlenir; burada yalnızca numarası işlenir ve kesilmeyenler takip edilir. Kurumsal (stopajlı) danışanda tahsil edilen = brüt − stopaj + KDV. Oranları mali müşavirinizle teyit edin."));
+        icerik.Children.Add(Ui.Ipucu("e-Serbest meslek makbuzu GİB e-SMM portalında ya da özel entegratörünüzde düzenlenir; burada yalnızca numarası işlenir ve kesilmeyenler takip edilir. Kurumsal (stopajlı) danışanda tahsil edilen = brüt − stopaj + KDV. Oranları mali müşavirinizle teyit edin."));
         // The export receives the already filtered and access-limited list, so it matches what is
         // on screen.
-        return new SayfaIcerigi(kokInce) { Aksiyonlar = { Ui.Buton("Mali müşavire aktar (Excel)", "ikincil", "indir", () => Aktar(app, tahsilatlar, bas, bit)) } };
+        return new SayfaIcerigi(icerik) { Aksiyonlar = { Ui.Buton("Mali müşavire aktar (Excel)", "ikincil", "indir", () => Aktar(app, tahsilatlar, bas, bit)) } };
     }
 
     static FrameworkElement Sag(FrameworkElement e) { e.HorizontalAlignment = HorizontalAlignment.Right; return e; }

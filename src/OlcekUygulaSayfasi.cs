@@ -59,18 +59,18 @@ public static class OlcekUygulaSayfasi
                     // A positive value means the repeat date has already passed by that many days;
                     // zero or below shows as approaching.
                     var gecmis = ClinicHelpers.GunFarki(k["sonraki_tarih"], Tr.Bugun());
-                    var didD = k.Tam("danisan_id"); var ok = k.Metin("olcek_kodu");
+                    var satirDanisanId = k.Tam("danisan_id"); var olcekKodu = k.Metin("olcek_kodu");
                     return (object?[])[
-                        app.GorunumAdi("danisan", didD),
-                        ClinicHelpers.Olcekler.TryGetValue(ok, out var o) ? o.Ad : ok,
+                        app.GorunumAdi("danisan", satirDanisanId),
+                        ClinicHelpers.Olcekler.TryGetValue(olcekKodu, out var o) ? o.Ad : olcekKodu,
                         $"{Tr.TarihBicim(k["tarih"])} · {k.Metin("toplam_puan")} puan · {k.Metin("siddet_duzeyi")}",
                         Ui.Yatay(6, Ui.Yazi(Tr.TarihBicim(k["sonraki_tarih"]), false, 13, false, false), gecmis > 0 ? Ui.Rozet($"{gecmis.ToString(Inv)} gün geçti", "kirmizi", true) : Ui.Rozet("yaklaşıyor", "sari", true)),
-                        Ui.Buton("Uygula", "hayalet", "liste", () => ApplyParameters(didD.ToString(Inv), ok))
+                        Ui.Buton("Uygula", "hayalet", "liste", () => ApplyParameters(satirDanisanId.ToString(Inv), olcekKodu))
                     ];
                 }).ToList(), bosMetni: "Önümüzdeki 7 gün içinde tekrar zamanı gelen ölçek yok."), "Tekrar zamanı gelen ölçekler"));
             return new SayfaIcerigi(icerik);
         }
-        var d0 = app.Bul("danisan", danisanId)!;
+        var danisan = app.Bul("danisan", danisanId)!;
         // The group name gets a fresh suffix on every draw, so radio buttons from an earlier
         // rendering of this page never share a group with the current ones.
         var grup = "olcek_" + Guid.NewGuid().ToString("N");
@@ -115,9 +115,9 @@ public static class OlcekUygulaSayfasi
             // A null or DBNull change means there is no earlier result to compare with, so that
             // part is left out; a positive change gets an explicit plus sign, e.g. "+3", while a
             // negative one carries its own minus.
-            var d = sonuc + (k["degisim"] is DBNull or null ? string.Empty : " (önceki uygulamaya göre " + (k.Tam("degisim") > 0 ? "+" : string.Empty) + k.Tam("degisim").ToString(Inv) + ")") + ".";
-            if (k.Bool("risk_uyarisi")) app.Bildir("hata", d + " RİSK MADDESİ İŞARETLENDİ: danışanla güvenlik değerlendirmesi yapın; acil durumda 112 Acil Çağrı Merkezi'ne yönlendirin.");
-            else app.Bildir("basari", d);
+            var mesaj = sonuc + (k["degisim"] is DBNull or null ? string.Empty : " (önceki uygulamaya göre " + (k.Tam("degisim") > 0 ? "+" : string.Empty) + k.Tam("degisim").ToString(Inv) + ")") + ".";
+            if (k.Bool("risk_uyarisi")) app.Bildir("hata", mesaj + " RİSK MADDESİ İŞARETLENDİ: danışanla güvenlik değerlendirmesi yapın; acil durumda 112 Acil Çağrı Merkezi'ne yönlendirin.");
+            else app.Bildir("basari", mesaj);
             KayitIslemleri.Duyur("olcek_uygulama", id);
             Gezgin.Ac("olcek_uygulama", id);
         });
@@ -136,13 +136,13 @@ public static class OlcekUygulaSayfasi
             // The chart runs oldest to newest, while the table below lists newest first.
             var seri = gecmis.Select(u => (Tr.TarihBicim(u["tarih"]), Cevir.Double(u["toplam_puan"]))).ToList();
             var tersten = Enumerable.Reverse(gecmis).ToList();
-            var satirlar2 = tersten.Select(u => (object?[])[Ui.Baglanti(Tr.TarihSaatBicim(u["tarih"]), () => Gezgin.Ac("olcek_uygulama", u.Id)), u.Metin("toplam_puan"), u.Metin("siddet_duzeyi"), u["degisim"] is DBNull or null ? "—" : ClinicHelpers.Isaretli(u.Ondalik("degisim")), u.Bool("risk_uyarisi") ? Ui.Rozet("Risk", "kirmizi", true) : null]).ToList();
+            var gecmisSatirlar = tersten.Select(u => (object?[])[Ui.Baglanti(Tr.TarihSaatBicim(u["tarih"]), () => Gezgin.Ac("olcek_uygulama", u.Id)), u.Metin("toplam_puan"), u.Metin("siddet_duzeyi"), u["degisim"] is DBNull or null ? "—" : ClinicHelpers.Isaretli(u.Ondalik("degisim")), u.Bool("risk_uyarisi") ? Ui.Rozet("Risk", "kirmizi", true) : null]).ToList();
             var gecmisKart = Ui.Kart(Ui.Dikey(12,
                 Ui.CubukGrafik(seri, "sayi", 150, "ana"),
-                Ui.Tablo(new[] { new TabloSutunu("Tarih", Genis: "*"), new TabloSutunu("Puan", true), new TabloSutunu("Şiddet", Genis: "*"), new TabloSutunu("Değişim", true), new TabloSutunu(string.Empty) }, satirlar2, null, i => Gezgin.Ac("olcek_uygulama", tersten[i].Id), "Kayıt bulunamadı.", true, null, false)), "Puan seyri");
+                Ui.Tablo(new[] { new TabloSutunu("Tarih", Genis: "*"), new TabloSutunu("Puan", true), new TabloSutunu("Şiddet", Genis: "*"), new TabloSutunu("Değişim", true), new TabloSutunu(string.Empty) }, gecmisSatirlar, null, i => Gezgin.Ac("olcek_uygulama", tersten[i].Id), "Kayıt bulunamadı.", true, null, false)), "Puan seyri");
             icerik.Children.Add(gecmisKart);
         }
-        return new SayfaIcerigi(icerik) { AltBaslik = (d0?.Metin("ad_soyad") ?? string.Empty) + " · " + olcek.Ad };
+        return new SayfaIcerigi(icerik) { AltBaslik = (danisan?.Metin("ad_soyad") ?? string.Empty) + " · " + olcek.Ad };
     }
 
     static FrameworkElement Sol(FrameworkElement e) { e.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; return e; }

@@ -139,12 +139,12 @@ public static class TakvimMasasiSayfasi
 
         foreach (var r in randevular)
         {
-            var ustu = r.Tam("uzman_id");
+            var uzmanId = r.Tam("uzman_id");
             // Appointments of a practitioner outside the active list still get a column, appended
             // after the active ones; when the filter is on, this only happens for the filtered id.
-            if (!sutunlar.TryGetValue(ustu, out var satir))
+            if (!sutunlar.TryGetValue(uzmanId, out var satir))
             {
-                sutunlar[ustu] = satir = new List<Kayit>();
+                sutunlar[uzmanId] = satir = new List<Kayit>();
             }
 
             satir.Add(r);
@@ -378,13 +378,13 @@ public static class TakvimMasasiSayfasi
         ustSatir.Children.Add(rozet);
         ic.Children.Add(ustSatir);
 
-        var did = r.Tam("danisan_id");
-        var adAlani = app.GorunumAdi("danisan", did);
+        var danisanId = r.Tam("danisan_id");
+        var adAlani = app.GorunumAdi("danisan", danisanId);
         // The client name is a link only when the user may read clients and has access to this
         // particular one; otherwise it is plain italic text.
-        if (app.Kimlik.Izin("danisan", "oku") && app.Motor.ErisimVar("danisan", did))
+        if (app.Kimlik.Izin("danisan", "oku") && app.Motor.ErisimVar("danisan", danisanId))
         {
-            var baglanti = Ui.Baglanti(adAlani, () => Gezgin.Ac("danisan", did));
+            var baglanti = Ui.Baglanti(adAlani, () => Gezgin.Ac("danisan", danisanId));
             baglanti.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             baglanti.Margin = new Thickness(0, 4, 0, 0);
             ic.Children.Add(baglanti);
@@ -489,7 +489,7 @@ public static class TakvimMasasiSayfasi
         Dictionary<long, Kayit> uzmanlar, string tarih, bool yazabilir)
     {
         var firma = app.Ayar("firma_adi") is { Length: > 0 } fa ? fa : app.Tanim.Ad;
-        var ipt = Cevir.Tam(app.SektorAyar("iptal_suresi_saat", 24));
+        var iptalSaat = Cevir.Tam(app.SektorAyar("iptal_suresi_saat", 24));
         var satirlar = new List<object[]>();
         foreach (var r in randevular)
         {
@@ -517,7 +517,7 @@ public static class TakvimMasasiSayfasi
                 ClinicHelpers.UzmanAdi(uzman) + " ile " + (online
                     ? "online görüşmeniz bulunmaktadır." + (r.Metin("gorusme_linki").Length > 0 ? " Görüşme bağlantısı: " + r.Metin("gorusme_linki") : "")
                     : "randevunuz bulunmaktadır.") +
-                " Katılamayacaksanız lütfen en az " + ipt.ToString(Inv) + " saat önce bildiriniz. " + firma;
+                " Katılamayacaksanız lütfen en az " + iptalSaat.ToString(Inv) + " saat önce bildiriniz. " + firma;
             // The text is URL-escaped for the wa.me link; without a phone a grey badge replaces
             // the button.
             object mesaj = alici.Length > 0
