@@ -34,7 +34,7 @@ public static class DdRaporlar
         var kosul = new Kosul { ["durum"] = new[] { "aktif", "donduruldu", "suresi_doldu" } } + app.Motor.ErisimKosulu("paket_satis");
         var satirlar = app.Listele("paket_satis", kosul, "gecerlilik_bitis ASC");
         var tablo = new List<object[]>();
-        decimal erteli = 0, alacak = 0;
+        decimal ertelenmisToplam = 0, alacak = 0;
         var bugun = Tr.Bugun();
         foreach (var p in satirlar)
         {
@@ -43,7 +43,7 @@ public static class DdRaporlar
             // sessions left at 750 gives 3000. Outstanding debt is summed separately and is not
             // netted against it.
             var ertelenmis = p.Tam("kalan_seans") * birim;
-            erteli += ertelenmis; alacak += p.Ondalik("kalan_borc");
+            ertelenmisToplam += ertelenmis; alacak += p.Ondalik("kalan_borc");
             // With no expiry date, gun stays null. Both comparisons below are then false, so the
             // date shows plain with no badge.
             int? gun = Cevir.Bos(p["gecerlilik_bitis"]) ? null : ClinicHelpers.GunFarki(bugun, p["gecerlilik_bitis"]);
@@ -62,7 +62,7 @@ public static class DdRaporlar
         var ozet = Ui.Izgara(new[]
         {
             Ui.Istatistik("Açık paket", tablo.Count.ToString(Inv), "takvim", "mor"),
-            Ui.Istatistik("Ertelenmiş gelir", Tr.ParaBicim(erteli), "hesap", "turuncu", "Kalan seans × birim seans fiyatı"),
+            Ui.Istatistik("Ertelenmiş gelir", Tr.ParaBicim(ertelenmisToplam), "hesap", "turuncu", "Kalan seans × birim seans fiyatı"),
             Ui.Istatistik("Paket alacağı", Tr.ParaBicim(alacak), "cuzdan", alacak > 0 ? "kirmizi" : "yesil"),
         });
         var tbl = Ui.Tablo(new[]
@@ -84,11 +84,11 @@ public static class DdRaporlar
         // The window runs from midnight 90 days ago up to now, so future appointments never enter
         // the counts.
         var sql = "SELECT `uzman_id`, `durum`, COUNT(*) AS `adet` FROM `randevu` WHERE `baslangic` >= ? AND `baslangic` < ?";
-        var ekP = new List<object> { baslangic, Tr.Simdi() };
+        var parametreler = new List<object> { baslangic, Tr.Simdi() };
         // A practitioner sees only their own appointments. Other roles in the list see all
         // practitioners.
-        if (app.Kimlik.Rol == "uzman") { sql += " AND `uzman_id` = ?"; ekP.Add(ClinicHelpers.UzmanId(app)); }
-        var liste = app.Db.Satirlar(sql + " GROUP BY `uzman_id`, `durum`", ekP.ToArray());
+        if (app.Kimlik.Rol == "uzman") { sql += " AND `uzman_id` = ?"; parametreler.Add(ClinicHelpers.UzmanId(app)); }
+        var liste = app.Db.Satirlar(sql + " GROUP BY `uzman_id`, `durum`", parametreler.ToArray());
         var uzmanlar = new Dictionary<long, Dictionary<string, long>>();
         foreach (var r in liste)
         {

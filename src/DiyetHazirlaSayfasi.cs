@@ -450,11 +450,11 @@ namespace DanisanDefteri
             {
                 long sablonId = Cevir.SayisalMi(sablonSecim.SeciliDeger) ? Cevir.Tam(sablonSecim.SeciliDeger) : 0L;
                 // A PAL that is not numeric is stored as null, not zero.
-                decimal pal2 = Cevir.SayisalMi(palSecim.SeciliDeger) ? Cevir.Ondalik(palSecim.SeciliDeger) : 0;
+                decimal secilenPal = Cevir.SayisalMi(palSecim.SeciliDeger) ? Cevir.Ondalik(palSecim.SeciliDeger) : 0;
                 var ust = new Kayit
                 {
                     ["danisan_id"] = secili, ["plan_turu"] = turSecim.SeciliDeger ?? "kilo_verme",
-                    ["bmh_formulu"] = formulSecim.SeciliDeger ?? "mifflin", ["pal"] = pal2 != 0 ? pal2 : null,
+                    ["bmh_formulu"] = formulSecim.SeciliDeger ?? "mifflin", ["pal"] = secilenPal != 0 ? secilenPal : null,
                     ["haftalik_hedef_kg"] = Cevir.SayisalMi(haftalikSecim.SeciliDeger) ? Cevir.Ondalik(haftalikSecim.SeciliDeger) : (-0.5m),
                     ["hedef_kcal"] = hedefKcal.Deger is > 0 ? (long)hedefKcal.Deger : null,
                     ["baslangic"] = Tr.Bugun(), ["kontrol_tarihi"] = Tr.TarihEkle(Tr.Bugun(), 14, "day"),
